@@ -1,0 +1,10 @@
+namespace CyneDex.Configuration
+{
+    interface IRemoteConfigurationManager
+    {
+        /// <summary>
+        /// This stops remote configuration fetching.
+        /// </summary>
+        void Shutdown();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CyneDex.Transport {
+    internal interface IMetricsTransmissionManager
+    {
+        void RunInitialUpload();
+        void Shutdown();
+    }
+}

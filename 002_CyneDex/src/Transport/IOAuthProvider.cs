@@ -1,0 +1,6 @@
+namespace CyneDex.Transport {
+    public interface IOAuthProvider
+    {
+        string GetAccessToken();
+    }
+}

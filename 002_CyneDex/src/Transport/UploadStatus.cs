@@ -1,0 +1,10 @@
+namespace CyneDex.Transport {
+    public enum UploadStatus
+    {
+        Success,
+        ClientError,
+        ServerError,
+        NoConnection,
+        UnexpectedError,
+    }
+}

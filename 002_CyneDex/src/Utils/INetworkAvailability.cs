@@ -1,0 +1,6 @@
+namespace CyneDex.Utils {
+    public interface INetworkAvailability
+    {
+        bool GetIsNetworkAvailable();
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+using Amazon.IonDotnet;
+using Amazon.IonDotnet.Tree;
+using Amazon.IonDotnet.Tree.Impl;
+using CyneDex.Api;
+
+namespace CyneDex.Utils
+{
+    public class TimeHelper : ITimeHelper
+    {
+        private static readonly ValueFactory ValueFactory;
+
+        static TimeHelper()
+        {
+            ValueFactory = new ValueFactory();
+        }
+
+        public static long GetCurrentEpoch()
+        {
+            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        }
+
+        /// <summary>
+        /// The interface members forward to the static methods so that callers can use either one.
+        /// </summary>
+        int ITimeHelper.GetLocalOffsetInMinutes()
+        {
+            return GetLocalOffsetInMinutes();
+        }
+
+        long ITimeHelper.GetCurrentEpoch()
+        {
+            return GetCurrentEpoch();
+        }
+
+        private static int GetLocalOffsetInMinutes()
+        {
+            // The offset is taken for the current instant, so it follows daylight saving;
+            // fractional offsets are truncated to whole minutes.
+            return (int) TimeZoneInfo.Local.GetUtcOffset(DateTimeOffset.Now).TotalMinutes;
+        }
+
+        internal static IIonValue MakeTimestampWithPrecision(DateTimeOffset dateTimeOffset)
+        {
+            // Sub-second digits of the input are not passed on, so the value is at whole seconds
+            // while its stated precision is milliseconds.
+            return ValueFactory.NewTimestamp(new Timestamp(dateTimeOffset.Year, dateTimeOffset.Month,
+                dateTimeOffset.Day, dateTimeOffset.Hour, dateTimeOffset.Minute, dateTimeOffset.Second,
+                (int) dateTimeOffset.Offset.TotalMinutes, 0.001m /* Milliseconds */,
+                Timestamp.Precision.MILLISECOND));
+        }
+    }
+}
