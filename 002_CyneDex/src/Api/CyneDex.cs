@@ -1,8 +1,9 @@
 using System.Threading;
+using CyneDex.Api;
 using CyneDex.Api.Callback;
 using Serilog;
 
-namespace CyneDex.Api {
+namespace CyneDex {
     class CyneDex : ICyneDex
     {
         /// <summary>

@@ -285,7 +285,7 @@ namespace CyneDex.Storage
         {
             // The schema id is read as Ion text, so MetricSchemaId must be a symbol or string.
             SchemaId schemaId = new SchemaId(((IIonText) ionMetricEvent.MetricSchemaId).StringValue);
-            int storagePriority = schemaId.VersionedAttributes.GetIntegerValue(CyneDex.Identifiers.SchemaId.Attribute.Attributes.AttributeV2.StoragePriority);
+            int storagePriority = schemaId.VersionedAttributes.GetIntegerValue(global::CyneDex.Identifiers.SchemaId.Attribute.Attributes.AttributeV2.StoragePriority);
             return storagePriority;
         }
 
@@ -451,11 +451,11 @@ namespace CyneDex.Storage
                     .NewString(Guid.NewGuid().ToString());
 
                 IonMetricEvent ionMetricEvent = new IonMetricEvent(
-                    minervaName: (IIonSymbol)minervaName,
+                    metricGroupId: (IIonSymbol)minervaName,
                     metricSchemaId: (IIonSymbol)schemaId,
-                    timeCreated: (IIonTimestamp)TimeHelper.MakeTimestampWithPrecision(timeCreated),
-                    guid: (IIonString)guid,
-                    attributes: (IIonStruct)attributes);
+                    clientTimestamp: (IIonTimestamp)TimeHelper.MakeTimestampWithPrecision(timeCreated),
+                    metricEventId: (IIonString)guid,
+                    keyValuePairs: (IIonStruct)attributes);
                 ionMetricEvents.Add(ionMetricEvent);
             }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CyneDex.Serializer;
+using Amazon.IonDotnet;
 using Amazon.IonDotnet.Builders;
 using Amazon.IonDotnet.Tree;
 
@@ -49,11 +50,11 @@ namespace CyneDex.Utils
                         switch (reader.CurrentFieldName)
                         {
                             case ResponseFieldNameMetricGroupId:
-                                groupIdString =
+                                groupIdString = (IIonString)
                                     IonMetricEventConverter.RecursiveReadIonValueByIonType(reader, IonType.String);
                                 break;
                             case ResponseFieldNameStatus:
-                                statusSymbol =
+                                statusSymbol = (IIonSymbol)
                                     IonMetricEventConverter.RecursiveReadIonValueByIonType(reader, IonType.Symbol);
                                 break;
                             default:

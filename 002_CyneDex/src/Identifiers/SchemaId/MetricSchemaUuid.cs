@@ -3,7 +3,7 @@ namespace CyneDex.Identifiers.SchemaId
     using System;
     using System.Text.RegularExpressions;
 
-    using CyneDex.Utils;
+    using global::CyneDex.Utils;
     
     /// <summary>
     /// Represents a reference to a Metric defined in a MetricGroup by a MetricSchema.

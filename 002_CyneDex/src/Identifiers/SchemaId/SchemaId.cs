@@ -3,9 +3,9 @@ namespace CyneDex.Identifiers.SchemaId
     using System;
     using System.Diagnostics;
     using System.Text;
-    using CyneDex.Identifiers.SchemaId.Attribute.Attributes;
-    using CyneDex.Identifiers.SchemaId.Attribute.Parser;
-    using CyneDex.Utils;
+    using global::CyneDex.Identifiers.SchemaId.Attribute.Attributes;
+    using global::CyneDex.Identifiers.SchemaId.Attribute.Parser;
+    using global::CyneDex.Utils;
     using Version2AttributesParser = Attribute.Parser.Version2AttributesParser;
 
     /// <summary>

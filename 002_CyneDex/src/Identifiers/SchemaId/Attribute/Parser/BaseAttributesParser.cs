@@ -4,8 +4,8 @@ namespace CyneDex.Identifiers.SchemaId.Attribute.Parser
     using System.Collections;
     using System.Globalization;
     using System.Text.RegularExpressions;
-    using CyneDex.Identifiers.SchemaId.Attribute.Attributes;
-    using CyneDex.Utils;
+    using global::CyneDex.Identifiers.SchemaId.Attribute.Attributes;
+    using global::CyneDex.Utils;
 
     /// <summary>
     /// Bit index 0 is the least significant bit of the 32-bit value throughout this class.

@@ -1,8 +1,7 @@
 namespace CyneDex.Identifiers.SchemaId.Attribute.Parser
 {
     using System;
-    using CyneDex.Identifiers.SchemaId.Attribute.Attributes;
-    using CyneDex.Utils.Exceptions;
+    using global::CyneDex.Identifiers.SchemaId.Attribute.Attributes;
 
     /// <summary>
     /// Decodes and encodes the version 2 control bits. Field positions come from
