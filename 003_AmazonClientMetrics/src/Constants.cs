@@ -60,6 +60,11 @@ namespace Amazon.Client.Metrics
 		/// </summary>
 		public const string MetricBatchFilePattern = "metricBatch*.log";
 
-		public const string DMSMetricBatchEndPoint = "https://device-metrics.example/metricsBatch";
+		/// <summary>
+		/// The environment variable DMS_METRIC_BATCH_ENDPOINT may point the uploads elsewhere, such as
+		/// at the stand-in on this machine.
+		/// </summary>
+		public static string DMSMetricBatchEndPoint =>
+			System.Environment.GetEnvironmentVariable("DMS_METRIC_BATCH_ENDPOINT") ?? "https://device-metrics.example/metricsBatch";
 	}
 }
