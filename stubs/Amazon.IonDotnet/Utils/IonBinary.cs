@@ -401,7 +401,7 @@ namespace Amazon.IonDotnet.Utils
                 do
                 {
                     b = _bytes[_pos++];
-                    value = (value << 7) | (ulong)(b & 0x7F);
+                    value = (value << 7) | (byte)(b & 0x7F);
                 } while ((b & 0x80) == 0);
 
                 return value;
