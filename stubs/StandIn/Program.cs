@@ -88,7 +88,8 @@ app.MapPost("/metricsBatch", async (HttpRequest request) =>
 
     try
     {
-        using var body = JsonDocument.Parse(await ReadBody(request));
+        // A byte order mark before the JSON is ignored, as RFC 8259 allows; part 003's uploader writes one.
+        using var body = JsonDocument.Parse(Encoding.UTF8.GetString(await ReadBody(request)).TrimStart('\uFEFF'));
         var root = body.RootElement;
         if (!root.TryGetProperty("deviceSerialNumber", out _) || !root.TryGetProperty("deviceType", out _) ||
             !root.TryGetProperty("metricEntries", out var entries) || entries.ValueKind != JsonValueKind.Array)
