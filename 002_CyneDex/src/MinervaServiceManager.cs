@@ -46,6 +46,7 @@ namespace CyneDex
         private readonly PredefinedKeyUtil _predefinedKeyUtil;
         private readonly KeyValuePairValidator _keyValuePairValidator;
         private readonly BlockListValidator _blockListValidator;
+        private readonly IMetricsConfigurationHelper _metricsConfigurationHelper;
 
         public MinervaServiceManager(
             string region,
@@ -85,6 +86,7 @@ namespace CyneDex
             // itself while still being constructed.
             _keyValuePairValidator = new KeyValuePairValidator(metricsConfigurationHelper, this);
             _blockListValidator = new BlockListValidator(metricsConfigurationHelper);
+            _metricsConfigurationHelper = metricsConfigurationHelper;
 
             if (runInitialUpload)
             {
@@ -130,6 +132,14 @@ namespace CyneDex
             if (!IsMetricEventValid(metricEvent))
             {
                 callback.OnError(MetricRecordStatus.InvalidMetricEvent, metricEvent);
+                return;
+            }
+
+            // An event is kept with a chance of the sampling rate in 100.
+            if (Random.Shared.Next(100) >= _metricsConfigurationHelper.SamplingConfiguration.DefaultSamplingRate)
+            {
+                ReportKpi(KpiMetric.Sample, metricEvent.MetricGroupId);
+                callback.OnError(MetricRecordStatus.Sampled, metricEvent);
                 return;
             }
 

@@ -11,6 +11,7 @@ using CyneDex.Throttle;
 using CyneDex.Transport;
 using CyneDex.Utils;
 using System.Reactive.Concurrency;
+using Newtonsoft.Json.Linq;
 using Serilog;
 
 namespace CyneDex.Api
@@ -203,6 +204,9 @@ namespace CyneDex.Api
 
             var localKeyValueStorage = new LocalKeyValueStorage(loggingDirectory.FullName);
 
+            // Read before any configuration is parsed, since it picks the devo or prod section.
+            AssetFileParser.DebugMode = IsDebugModeOn(loggingDirectory.FullName);
+
             var assetFileParser = new AssetFileParser();
             var metricsConfigurationHelper = new MetricsConfigurationHelper(assetFileParser, loggingDirectory);
 
@@ -283,6 +287,25 @@ namespace CyneDex.Api
             if (DeviceUtil.UserControlVerifier == null)
             {
                 throw new InvalidOperationException("WithUserControlVerifier must be called before build");
+            }
+        }
+
+        /// <summary>
+        /// Debug mode is on when the directory holds the JSON debug file with the debug mode value
+        /// true; an unreadable file leaves it off.
+        /// </summary>
+        private static bool IsDebugModeOn(string logFilesDirectory)
+        {
+            var debugFile = System.IO.Path.Combine(logFilesDirectory, ConfigurationConstants.MinervaDebugFilename);
+            try
+            {
+                return System.IO.File.Exists(debugFile) &&
+                       (JObject.Parse(System.IO.File.ReadAllText(debugFile))[ConfigurationConstants.MinervaClientDebugMode]?.Value<bool>() ?? false);
+            }
+            catch (Exception e)
+            {
+                CyneDex.Log.Error(e, "The debug file could not be read; debug mode stays off.");
+                return false;
             }
         }
 

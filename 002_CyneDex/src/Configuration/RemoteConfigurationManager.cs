@@ -26,8 +26,9 @@ namespace CyneDex.Configuration
         /// Frequency of refreshing configuration.
         private static readonly TimeSpan UpdatePeriod = TimeSpan.FromHours(8);
 
-        /// URL to fetch remote configuration.
-        private const string ConfigurationUrl = "https://metrics-config.example/configuration.json";
+        /// URL to fetch remote configuration; the environment variable CYNEDEX_CONFIGURATION_URL may point it elsewhere.
+        private static string ConfigurationUrl =>
+            Environment.GetEnvironmentVariable("CYNEDEX_CONFIGURATION_URL") ?? "https://metrics-config.example/configuration.json";
         private readonly IDirectoryInfo _dataDirectoryPath;
         private readonly AssetFileParser _assetFileParser;
         private readonly IMetricsConfigurationHelper _metricsConfigurationHelper;

@@ -82,9 +82,9 @@ namespace CyneDex.Kpi
             {
                 var customerMetricGroupId = entry.Key;
                 var metricKpi             = entry.Value;
-                // One event per customer group, all filed under the "midezo" group with a fixed
-                // schema. The customer group travels as a string field.
-                var metricEvent = new MetricEvent("midezo", "ckpi/2/00f30233");
+                // One event per customer group, all filed under the KPI group with a fixed schema.
+                // The customer group travels as a string field.
+                var metricEvent = new MetricEvent(KpiConstant.KpiMetricGroupId, "ckpi/2/00f30233");
                 metricEvent.AddString("customerMetricGroupId", customerMetricGroupId);
 
                 foreach (var metricKpiEntry in metricKpi)
