@@ -223,26 +223,4 @@ namespace Program.Tests.AmazonClientMetrics
             public void OnMetricBatchRemoved(string fileName, MetricBatchDeleteReason reason) => Removed.Enqueue((fileName, reason));
         }
     }
-
-    /// <summary>
-    /// Answers every request with one status and keeps what was sent.
-    /// </summary>
-    internal class Handler : HttpMessageHandler
-    {
-        private readonly HttpStatusCode _status;
-        public readonly List<HttpRequestMessage> Requests = new List<HttpRequestMessage>();
-        public readonly List<string> Bodies = new List<string>();
-
-        public Handler(HttpStatusCode status)
-        {
-            _status = status;
-        }
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            Requests.Add(request);
-            Bodies.Add(request.Content == null ? null : await request.Content.ReadAsStringAsync(cancellationToken));
-            return new HttpResponseMessage(_status);
-        }
-    }
 }

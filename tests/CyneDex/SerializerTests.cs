@@ -16,13 +16,18 @@ namespace Program.Tests.CyneDex
     {
         private static readonly ValueFactory Factory = new ValueFactory();
 
-        private static IonMetricEvent MakeEvent(params DataPoint[] dataPoints)
+        internal static IonMetricEvent MakeEvent(params DataPoint[] dataPoints)
+        {
+            return MakeEvent(Guid.NewGuid().ToString(), dataPoints);
+        }
+
+        internal static IonMetricEvent MakeEvent(string metricEventId, params DataPoint[] dataPoints)
         {
             return new IonMetricEventBuilder()
                 .WithRegion("us-east-1")
                 .WithMetricGroupId("abcd1234")
                 .WithSchemaId("ab12/2/00000001")
-                .WithMetricEventId(Guid.NewGuid().ToString())
+                .WithMetricEventId(metricEventId)
                 .WithUtcTimestamp(1797000000123)
                 .WithLocalOffsetMinutes(60)
                 .WithDataPoints(dataPoints)
