@@ -13,7 +13,6 @@ namespace Amazon.IonDotnet
         /// </summary>
         public enum Precision
         {
-            SECOND,
             MILLISECOND
         }
 
@@ -35,9 +34,9 @@ namespace Amazon.IonDotnet
         }
 
         /// <summary>
-        /// A timestamp at a whole second of local time; fractionUnit is the step of its fraction
-        /// (0.001 for milliseconds), and a MILLISECOND precision writes the zero fraction as three
-        /// digits.
+        /// A timestamp at a whole second of local time, stated to the given precision: fractionUnit
+        /// is the step of its fraction (0.001 for milliseconds), and MILLISECOND writes the zero
+        /// fraction as three digits.
         /// </summary>
         public Timestamp(int year, int month, int day, int hour, int minute, int second, int offsetMinutes,
             decimal fractionUnit, Precision precision)
