@@ -204,14 +204,14 @@ namespace Amazon.Client.Metrics
 
 			try
 			{
+				lock (_batchLock)
+				{
+					CloseBatchIfOpenTooLong();
+				}
+
 				var now = DateTimeOffset.UtcNow;
 				if (_disposed || !_tickWhen(now, _lastUpload))
 				{
-					lock (_batchLock)
-					{
-						CloseBatchIfOpenTooLong();
-					}
-
 					return;
 				}
 
@@ -219,7 +219,6 @@ namespace Amazon.Client.Metrics
 				string[] closedBatches;
 				lock (_batchLock)
 				{
-					CloseBatchIfOpenTooLong();
 					_retentionPolicy.ApplyPolicy();
 					closedBatches = _fileSystem.GetFiles(_folderPath)
 						.Where(path => path != _openBatchPath)
