@@ -159,12 +159,15 @@ namespace CyneDex
                     return;
                 }
 
+                // The caller's ClientTimestamp is used when it was set, else the current time.
+                var clientTimestamp = metricEvent.ClientTimestamp;
+                var isClientTimestampSet = clientTimestamp != default;
                 Record(
                     metricEvent.MetricGroupId,
                     metricEvent.SchemaId,
                     metricEvent.MetricEventId.ToString(),
-                    _timeHelper.GetCurrentEpoch(),
-                    _timeHelper.GetLocalOffsetInMinutes(),
+                    isClientTimestampSet ? clientTimestamp.ToUnixTimeMilliseconds() : _timeHelper.GetCurrentEpoch(),
+                    isClientTimestampSet ? (int) clientTimestamp.Offset.TotalMinutes : _timeHelper.GetLocalOffsetInMinutes(),
                     new List<DataPoint>(metricEvent.GetKeyValuePairsAsDataPoints()));
 
                 // Cleared only on the success path; invalid or throttled events keep their pairs

@@ -125,6 +125,21 @@ namespace Program.Tests.CyneDex
         }
 
         [Fact]
+        public void RecordedEventIsWrittenWithTheClientTimestampItWasGiven()
+        {
+            var cyneDex = Build(("customConfiguration", "{\"prod\": {\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}}}"));
+            var metricEvent = MakeEvent();
+            metricEvent.ClientTimestamp = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
+
+            cyneDex.Record(metricEvent);
+            cyneDex.Flush();
+            var text = File.ReadAllText(BatchFiles().Single());
+            cyneDex.Shutdown();
+
+            Assert.Contains("clientTimestamp: 2026-01-02T03:04:05.000+01:00", text);
+        }
+
+        [Fact]
         public void AggregatedEventIsWrittenAsItsSumAndAverage()
         {
             var cyneDex = Build(("customConfiguration", "{\"prod\": {\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}}}"));

@@ -94,6 +94,13 @@ namespace Program.Tests.CyneDex
         }
 
         [Fact]
+        public void MetricEventRefusesIdsThatHoldAValidOneAmongOtherCharacters()
+        {
+            Assert.Throws<ArgumentException>(() => new MetricEvent("My-Group_barx0005", "barx/2/00000000"));
+            Assert.Throws<ArgumentException>(() => new MetricEvent("barx0005", "barx/2/0000000000"));
+        }
+
+        [Fact]
         public void ThrottleSpendsOneCreditAnEventAndRefillsByTheHourUpToTheMaximum()
         {
             var throttler = new MetricEventThrottler(Configuration(

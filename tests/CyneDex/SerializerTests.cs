@@ -58,7 +58,8 @@ namespace Program.Tests.CyneDex
                     new DataPoint("ratio", TypedValues.MakeDouble(0.125e-7)),
                     new DataPoint("when", TypedValues.MakeTimestamp(new DateTimeOffset(2026, 12, 13, 9, 8, 7, 654, TimeSpan.FromHours(-5)))),
                     new DataPoint("note", TypedValues.MakeString("say \"é\"\n")),
-                    new DataPoint("kind", TypedValues.MakeSymbol("needs quotes"))),
+                    new DataPoint("kind", TypedValues.MakeSymbol("needs quotes")),
+                    new DataPoint("wait", TypedValues.MakeAggregatedDouble(new AggregatedDouble(new() { 2.0 }, new() { 2 })))),
                 MakeEvent(new DataPoint("count", TypedValues.MakeLong(300)))
             };
 

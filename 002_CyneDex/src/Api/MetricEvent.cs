@@ -20,16 +20,8 @@ namespace CyneDex.Api
         /// pass, while "a." and "1a" fail.
         /// </summary>
         private static readonly Regex KeyValidationPattern = new Regex(@"^[a-zA-Z]$|^[a-zA-Z][a-zA-Z0-9_.]*[^.]$");
-        /// <summary>
-        /// The pattern has no anchors, so it passes when any run of 8 lowercase letters or digits
-        /// appears anywhere in the id.
-        /// </summary>
-        private static readonly Regex PatternMetricGroupId = new Regex(@"[0-9a-z]{8}");
-        /// <summary>
-        /// This is also unanchored, so a valid-looking substring anywhere in the id is enough to
-        /// pass.
-        /// </summary>
-        private static readonly Regex PatternSchemaId = new Regex(@"[0-9a-z]{4}/\d+/[0-9a-f]{8}");
+        private static readonly Regex PatternMetricGroupId = new Regex(@"^[0-9a-z]{8}$");
+        private static readonly Regex PatternSchemaId = new Regex(@"^[0-9a-z]{4}/\d+/[0-9a-f]{8}$");
 
         protected readonly Dictionary<string, ITypedValue> _keyValuePairs;
 

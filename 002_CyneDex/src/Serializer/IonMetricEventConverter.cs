@@ -169,8 +169,8 @@ namespace CyneDex.Serializer
         }
 
         /// <summary>
-        /// Only scalar types handled below and structs are read; other types such as lists return
-        /// null and are dropped by the struct branch.
+        /// Scalar types handled below, structs and lists are read; other types return null and are
+        /// dropped by the container branch.
         /// </summary>
         internal static IIonValue RecursiveReadIonValueByIonType(IIonReader reader, Amazon.IonDotnet.IonType ionType)
         {
@@ -204,12 +204,13 @@ namespace CyneDex.Serializer
             {
                 value = IonValueFactory.NewDecimal(reader.DecimalValue());
             }
-            else if (ionType == Amazon.IonDotnet.IonType.Struct)
+            else if (ionType == Amazon.IonDotnet.IonType.Struct || ionType == Amazon.IonDotnet.IonType.List)
             {
                 reader.StepIn();
 
-                // Read the values inside the Map/Struct (map of KPI symbol -> double)
-                IIonValue map = IonValueFactory.NewEmptyStruct();
+                // Read the values inside the Map/Struct (map of KPI symbol -> double) or the List
+                // (such as an aggregated value's values and counts)
+                IIonValue map = ionType == Amazon.IonDotnet.IonType.List ? IonValueFactory.NewEmptyList() : IonValueFactory.NewEmptyStruct();
 
                 while (true)
                 {
@@ -219,7 +220,11 @@ namespace CyneDex.Serializer
 
                     string fieldName = reader.CurrentFieldName;
                     IIonValue ionValue = RecursiveReadIonValueByIonType(reader, t);
-                    if (ionValue != null)
+                    if (ionValue != null && ionType == Amazon.IonDotnet.IonType.List)
+                    {
+                        ((IIonContainer)map).Add(ionValue);
+                    }
+                    else if (ionValue != null)
                     {
                         ((IIonStruct)map).SetField(fieldName, ionValue);
                     }
