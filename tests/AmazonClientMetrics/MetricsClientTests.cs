@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -174,6 +175,25 @@ namespace Program.Tests.AmazonClientMetrics
             Assert.Throws<ArgumentException>(() => new MetricEntry("p", "s").AddString("long", new string('é', 150) + "x"));
             Assert.Throws<ArgumentNullException>(() => new MetricEntry(null, "s"));
             Assert.Throws<ArgumentNullException>(() => new MetricEntry("p", "s").AddString("name", null));
+        }
+
+        [Fact]
+        public void TimerAndCounterValuesAreWrittenInTheInvariantCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var entry = new MetricEntry("p", "s");
+                entry.AddTimer("elapsed", 1.5);
+                entry.AddCounter("items", 2.5);
+
+                Assert.Equal(new[] { "1.5", "2.5" }, entry.DataPoints.Select(point => point.Value).OrderBy(value => value));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

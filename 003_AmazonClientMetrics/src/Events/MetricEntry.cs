@@ -2,6 +2,7 @@ namespace Amazon.Client.Metrics.Events
 {
 	using System;
 	using System.Collections.Generic;
+	using System.Globalization;
 	using System.Text;
 	using Newtonsoft.Json;
 	using System.Linq;
@@ -113,9 +114,7 @@ namespace Amazon.Client.Metrics.Events
 				throw new ArgumentNullException("timerName", "[NullGuard] timerName is null.");
 			}
 
-			// Convert.ToString uses the current culture, so 1.5 may be written as "1,5" on some
-			// machines.
-			AddDataPoint(new DataPoint(timerName, Convert.ToString(timerValue), DataPointType.Timer));
+			AddDataPoint(new DataPoint(timerName, Convert.ToString(timerValue, CultureInfo.InvariantCulture), DataPointType.Timer));
 		}
 
 		/// <summary>
@@ -135,7 +134,7 @@ namespace Amazon.Client.Metrics.Events
 				throw new ArgumentNullException("counterName", "[NullGuard] counterName is null.");
 			}
 
-			AddDataPoint(new DataPoint(counterName, Convert.ToString(counterValue), DataPointType.Counter));
+			AddDataPoint(new DataPoint(counterName, Convert.ToString(counterValue, CultureInfo.InvariantCulture), DataPointType.Counter));
 		}
 
 		/// <summary>
