@@ -1,4 +1,6 @@
 using System;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -19,9 +21,9 @@ namespace CloudDrive.Installer.Win
         private const string MetricsProgramName = "CloudDriveInstallerWin";
 
         /// <summary>
-        /// Looks up this device's install deployment and downloads its package into the folder given
-        /// as the argument, or the current folder. The usage metrics of the steps are written as
-        /// batches that the next start uploads.
+        /// Looks up this device's install deployment, downloads its package into the folder given as
+        /// the argument, or the current folder, and runs it. The usage metrics of the steps are
+        /// written as batches that the next start uploads.
         /// </summary>
         public static async Task<int> Main(string[] args)
         {
@@ -48,9 +50,9 @@ namespace CloudDrive.Installer.Win
                 Console.WriteLine($"Source: {strategy.SourceUrl}");
                 Console.WriteLine($"Manifest: {strategy.ManifestUrl}");
                 Record(metricsClient, strategy.DownloadStarted);
+                var packagePath = Path.Combine(packageFolder, Path.GetFileName(new Uri(strategy.SourceUrl).LocalPath));
                 try
                 {
-                    var packagePath = Path.Combine(packageFolder, Path.GetFileName(new Uri(strategy.SourceUrl).LocalPath));
                     using (var httpClient = new HttpClient())
                     {
                         Directory.CreateDirectory(packageFolder);
@@ -58,13 +60,34 @@ namespace CloudDrive.Installer.Win
                     }
 
                     Console.WriteLine($"Package written to {packagePath}");
-                    return 0;
                 }
                 catch (Exception exc) when (exc is HttpRequestException || exc is IOException || exc is UnauthorizedAccessException)
                 {
                     Record(metricsClient, strategy.DownloadErrored);
                     Console.WriteLine($"The package could not be downloaded: {exc.Message}");
                     return 2;
+                }
+
+                Record(metricsClient, strategy.InstallStarted);
+                try
+                {
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        File.SetUnixFileMode(packagePath, File.GetUnixFileMode(packagePath) | UnixFileMode.UserExecute);
+                    }
+
+                    using (var process = Process.Start(new ProcessStartInfo(packagePath) { UseShellExecute = false }))
+                    {
+                        process.WaitForExit();
+                    }
+
+                    return 0;
+                }
+                catch (Exception exc) when (exc is Win32Exception || exc is IOException || exc is UnauthorizedAccessException)
+                {
+                    Record(metricsClient, strategy.InstallErrored);
+                    Console.WriteLine($"The installer could not be started: {exc.Message}");
+                    return 3;
                 }
             }
         }
