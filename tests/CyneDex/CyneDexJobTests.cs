@@ -85,6 +85,19 @@ namespace Program.Tests.CyneDex
             return BatchFiles().SelectMany(path => new MetricBatchBinarySerializer().Deserialize(File.ReadAllBytes(path))).ToList();
         }
 
+        /// <summary>
+        /// Records the event with a client that writes Ion text, and gives the batch file it wrote.
+        /// </summary>
+        private string RecordInTextForm(MetricEvent metricEvent)
+        {
+            var cyneDex = Build(("customConfiguration", "{\"prod\": {\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}}}"));
+            cyneDex.Record(metricEvent);
+            cyneDex.Flush();
+            var text = File.ReadAllText(BatchFiles().Single());
+            cyneDex.Shutdown();
+            return text;
+        }
+
         private static string Text(IIonValue value)
         {
             return ((IIonText)value).StringValue;
@@ -127,14 +140,10 @@ namespace Program.Tests.CyneDex
         [Fact]
         public void RecordedEventIsWrittenWithTheClientTimestampItWasGiven()
         {
-            var cyneDex = Build(("customConfiguration", "{\"prod\": {\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}}}"));
             var metricEvent = MakeEvent();
             metricEvent.ClientTimestamp = new DateTimeOffset(2026, 1, 2, 3, 4, 5, TimeSpan.FromHours(1));
 
-            cyneDex.Record(metricEvent);
-            cyneDex.Flush();
-            var text = File.ReadAllText(BatchFiles().Single());
-            cyneDex.Shutdown();
+            var text = RecordInTextForm(metricEvent);
 
             Assert.Contains("clientTimestamp: 2026-01-02T03:04:05.000+01:00", text);
         }
@@ -142,17 +151,13 @@ namespace Program.Tests.CyneDex
         [Fact]
         public void AggregatedEventIsWrittenAsItsSumAndAverage()
         {
-            var cyneDex = Build(("customConfiguration", "{\"prod\": {\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}}}"));
             var aggregated = new AggregatedMetricEvent("abcd1234", "ab12/2/00000000");
             aggregated.AddAggregatedLong("bytesSent", 100, AggregationType.SimpleSum);
             aggregated.AddAggregatedLong("bytesSent", 250, AggregationType.SimpleSum);
             aggregated.AddAggregatedDouble("latency", 10.0, AggregationType.SimpleAverage);
             aggregated.AddAggregatedDouble("latency", 20.0, AggregationType.SimpleAverage);
 
-            cyneDex.Record(aggregated);
-            cyneDex.Flush();
-            var text = File.ReadAllText(BatchFiles().Single());
-            cyneDex.Shutdown();
+            var text = RecordInTextForm(aggregated);
 
             Assert.Contains("bytesSent: 350", text);
             Assert.Contains("latency: {values: [15e0], counts: [2e0]}", text);
