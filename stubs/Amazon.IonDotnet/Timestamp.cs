@@ -34,14 +34,14 @@ namespace Amazon.IonDotnet
         }
 
         /// <summary>
-        /// A timestamp at a whole second of local time, stated to the given precision: fractionUnit
-        /// is the step of its fraction (0.001 for milliseconds), and MILLISECOND writes the zero
-        /// fraction as three digits.
+        /// A timestamp in local time, stated to the given precision: frac is the fraction of the
+        /// second (0.678 for 678 ms), and MILLISECOND writes it as three digits.
         /// </summary>
         public Timestamp(int year, int month, int day, int hour, int minute, int second, int offsetMinutes,
-            decimal fractionUnit, Precision precision)
+            decimal frac, Precision precision)
         {
-            Value = new DateTimeOffset(year, month, day, hour, minute, second, TimeSpan.FromMinutes(offsetMinutes));
+            Value = new DateTimeOffset(year, month, day, hour, minute, second, TimeSpan.FromMinutes(offsetMinutes))
+                .AddTicks((long)(frac * TimeSpan.TicksPerSecond));
             FractionDigits = precision == Precision.MILLISECOND ? 3 : 0;
         }
 

@@ -78,12 +78,12 @@ namespace Program.Tests.CyneDex
         }
 
         [Fact]
-        public void TimestampIsCutToWholeSecondsWithMillisecondPrecision()
+        public void TimestampKeepsItsMilliseconds()
         {
             var timestamp = TimeHelper.MakeTimestampWithPrecision(
                 new DateTimeOffset(2026, 12, 13, 14, 40, 45, 678, TimeSpan.FromHours(1)));
 
-            Assert.Equal("2026-12-13T14:40:45.000+01:00", ToText(timestamp));
+            Assert.Equal("2026-12-13T14:40:45.678+01:00", ToText(timestamp));
         }
 
         [Theory]

@@ -42,11 +42,10 @@ namespace CyneDex.Utils
 
         internal static IIonValue MakeTimestampWithPrecision(DateTimeOffset dateTimeOffset)
         {
-            // Sub-second digits of the input are not passed on, so the value is at whole seconds
-            // while its stated precision is milliseconds.
+            // The fraction of the second is kept to the millisecond, the stated precision.
             return ValueFactory.NewTimestamp(new Timestamp(dateTimeOffset.Year, dateTimeOffset.Month,
                 dateTimeOffset.Day, dateTimeOffset.Hour, dateTimeOffset.Minute, dateTimeOffset.Second,
-                (int) dateTimeOffset.Offset.TotalMinutes, 0.001m /* Milliseconds */,
+                (int) dateTimeOffset.Offset.TotalMinutes, dateTimeOffset.Millisecond / 1000m,
                 Timestamp.Precision.MILLISECOND));
         }
     }
