@@ -249,6 +249,9 @@ namespace Program.Tests.CyneDex
             var kpi = sent.Single(e => e.MetricGroupId.StringValue == KpiConstant.KpiMetricGroupId &&
                                        Text(e.KeyValuePairs.GetField("customerMetricGroupId")) == "abcd1234");
             Assert.Equal(1, ((IIonInt)kpi.KeyValuePairs.GetField(KpiMetric.MetricEventHasNoKeyValuePair.MetricName())).LongValue);
+            Assert.Contains(sent, e => e.MetricGroupId.StringValue == KpiConstant.KpiMetricGroupId &&
+                                       Text(e.KeyValuePairs.GetField("customerMetricGroupId")) == KpiConstant.KpiMetricGroupId &&
+                                       e.KeyValuePairs.ContainsField(KpiMetric.BatchCreated.MetricName()));
             Assert.Empty(Directory.GetFiles(Path.Combine(_directory, KpiConstant.KpiDirectory)));
         }
 

@@ -76,8 +76,8 @@ namespace CyneDex.Kpi
 
         public void Report(KpiMetric kpiMetric)
         {
-            // Shorthand that counts one event under the "midezo" group.
-            Report(kpiMetric, "midezo", 1);
+            // Shorthand that counts one event under the KPI group.
+            Report(kpiMetric, KpiConstant.KpiMetricGroupId, 1);
         }
 
         public abstract void Shutdown();
