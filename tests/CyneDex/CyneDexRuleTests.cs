@@ -118,6 +118,17 @@ namespace Program.Tests.CyneDex
         }
 
         [Fact]
+        public void RemoteThrottleSettingsApplyWhenTheCustomFileHasNoThrottleSection()
+        {
+            var configuration = Configuration("\"StorageConfiguration\": {\"MaxBatchEntries\": 7}");
+
+            configuration.SetMetricsConfiguration(new AssetFileParser().ParseMetricsConfigurationFromString(
+                "{\"prod\": {\"ThrottleConfiguration\": {\"MaxThrottleCredit\": 300}}}"));
+
+            Assert.Equal(300, configuration.ThrottleConfiguration.MaxThrottleCredit);
+        }
+
+        [Fact]
         public void SchemaIdReadsItsAttributesFromTheControlBits()
         {
             var schemaId = new SchemaId("ab12/2/0a12c531");

@@ -337,6 +337,12 @@ namespace CyneDex.Configuration
         /// <param name="jsonObject"> Starter Config.</param>
         private void SetCustomThrottleConfiguration(JObject jsonObject)
         {
+            // A file without this key leaves the throttle settings to the defaults and remote.
+            if (jsonObject == null || !jsonObject.ContainsKey("ThrottleConfiguration"))
+            {
+                return;
+            }
+
             var throttleObject = GetOrDefault<JObject>(jsonObject, "ThrottleConfiguration", _assetFileParser.ThrottleObject);
             var throttleSwitch = GetOrDefault<int>(throttleObject, "ThrottleSwitch", _assetFileParser.ThrottleSwitch);
             var maxThrottleCredit = GetOrDefault<int>(throttleObject, "MaxThrottleCredit", _assetFileParser.MaxThrottleCredit);
