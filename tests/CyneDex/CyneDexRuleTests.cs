@@ -194,6 +194,23 @@ namespace Program.Tests.CyneDex
             Assert.Equal(new[] { 0 }, expired);
         }
 
+        [Fact]
+        public void KpiFileIsRewrittenWholeWhenTheNewBatchIsShorter()
+        {
+            var configuration = Configuration("\"UploadConfiguration\": {\"IonFormat\": \"text/x-amzn-ion\"}");
+            var serviceKpiReporter = new ServiceKpiReporter(configuration);
+            KpiBatchCreator kpiBatchCreator = null;
+            foreach (var deviceType in new[] { "A1LONGERDEVICETYPE", "A1TEST" })
+            {
+                serviceKpiReporter.Report(KpiMetric.UploadClientError, "abcd1234", 1);
+                kpiBatchCreator = new KpiBatchCreator(serviceKpiReporter, configuration,
+                    new DirectoryInfoWrapper(new DirectoryInfo(_root)), new CustomDeviceUtil { DeviceType = deviceType });
+                kpiBatchCreator.Shutdown();
+            }
+
+            Assert.Equal(2, kpiBatchCreator.ReadKpiBatchFile()["abcd1234"][KpiMetric.UploadClientError.MetricName()]);
+        }
+
         /// <summary>
         /// Keeps the failures the validator reports.
         /// </summary>

@@ -581,7 +581,12 @@ namespace CyneDex.Storage
                 }
             }
 
-            EnqueueBatchForTransmission();
+            // Taken as in Shutdown, so RecordClientKpiMetricEvent cannot change the map while it
+            // is merged, saved and cleared.
+            lock (_lock)
+            {
+                EnqueueBatchForTransmission();
+            }
         }
 
         /// <summary>Pull the KPI and local KPI stored on disk, merge to data structure concurrentMap, convert to MetricEvents, 
@@ -592,19 +597,22 @@ namespace CyneDex.Storage
             // 1. get the KPI stored for current cycle and merge to KpiMap
             PullServiceKpiMap();
 
-            // 2. read existing map entry read from disk and merge to KpiMap
+            // 2. read existing map entry read from disk and merge it with KpiMap into a new map,
+            // so that KpiMap never holds the disk totals
             IDictionary<string, IDictionary<string, long>> mapMetricGroupToKpiInfoOnDisk = ReadKpiBatchFile();
+            var kpiMapWithDiskTotals = new Dictionary<string, IDictionary<string, long>>();
+            MergeMapForAllMetricGroups(source: _kpiMap, target: kpiMapWithDiskTotals);
             if (mapMetricGroupToKpiInfoOnDisk != null)
             {
                 MergeMapForAllMetricGroups(source: mapMetricGroupToKpiInfoOnDisk, 
-                    target: _kpiMap);
+                    target: kpiMapWithDiskTotals);
             }
 
             // 3. convert map to list to ready for _serializing
             string deviceType = string.IsNullOrEmpty(_customDeviceUtil.DeviceType)
                 ? "UNKNOWN"
                 : _customDeviceUtil.DeviceType;
-            List<IonMetricEvent> ionKpiMetricEvents = ConvertKpiMapToIonMetricEvents(_kpiMap, deviceType);
+            List<IonMetricEvent> ionKpiMetricEvents = ConvertKpiMapToIonMetricEvents(kpiMapWithDiskTotals, deviceType);
 
             // 4. _serialize the KPIs in memory, rewrite kpi info
             byte[] serializedKpiMetricEvents = null;
@@ -617,9 +625,8 @@ namespace CyneDex.Storage
                 CyneDex.Log.Error(e, "An error occurs when converting KPI metric events to Ion Binary.");
             }
 
-            // A failed serialization returns before the map is cleared, so the merged totals,
-            // including the disk totals just added, stay in memory; the next cycle merges the disk
-            // file again on top of them.
+            // A failed serialization returns before the map is cleared, so this cycle's totals
+            // stay in memory; the next cycle merges the disk file with them again.
             if (serializedKpiMetricEvents == null)
             {
                 // We don't really do anything about the KPIs. It'll remain unprocessed until the next enqueue.
@@ -628,10 +635,9 @@ namespace CyneDex.Storage
 
             try
             {
-                // The file is opened for writing without truncation, so a shorter payload than the
-                // previous one leaves old trailing bytes in place; the read path relies on the
-                // whole file being one serialized batch.
-                using (var fileStream = new FileStream(GetKpiFilePath(), FileMode.OpenOrCreate, FileAccess.Write)) //must able to create a file
+                // The file is truncated first, so it holds exactly one serialized batch, as the read
+                // path relies on.
+                using (var fileStream = new FileStream(GetKpiFilePath(), FileMode.Create, FileAccess.Write)) //must able to create a file
                 {
                     fileStream.Write(serializedKpiMetricEvents);
                 }
@@ -641,8 +647,8 @@ namespace CyneDex.Storage
                 CyneDex.Log.Error(e, "An error occurs when writing KPI metrics to disk.");
             }
             // The map is cleared even when the disk write failed, so totals from this cycle are
-            // lost in that case; step 2 already folded the disk totals into the map, so the file
-            // is meant to hold the full running sum.
+            // lost in that case; step 2 merged the disk totals into what was written, so the file
+            // holds the full running sum.
             _kpiMap.Clear();
 
             // 5. Renew timeLastPublish
