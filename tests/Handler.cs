@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 namespace Program.Tests
 {
     /// <summary>
-    /// In place of the network: answers every request with one status and body, and keeps what was
-    /// sent.
+    /// In place of the network: answers every request with one status and body, or with a null
+    /// body never answers, and keeps what was sent.
     /// </summary>
     internal class Handler : HttpMessageHandler
     {
@@ -27,6 +27,11 @@ namespace Program.Tests
         {
             Requests.Add(request);
             Bodies.Add(request.Content == null ? null : await request.Content.ReadAsStringAsync(cancellationToken));
+            if (_body == null)
+            {
+                await Task.Delay(Timeout.Infinite, cancellationToken);
+            }
+
             return new HttpResponseMessage(_status) { Content = new StringContent(_body) };
         }
     }

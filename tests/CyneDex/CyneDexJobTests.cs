@@ -261,6 +261,7 @@ namespace Program.Tests.CyneDex
             { HttpStatusCode.InternalServerError, true, "", new[] { "event-a", "event-b" } },
             { HttpStatusCode.OK, false, "", new[] { "event-a", "event-b" } },
             { HttpStatusCode.BadRequest, true, "", new string[0] },
+            { HttpStatusCode.OK, true, null, new[] { "event-a", "event-b" } },
             { HttpStatusCode.OK, true, "[{metricEventId: \"event-a\", status: VALIDATION_FAILURE}, {metricEventId: \"event-b\", status: SERVER_ERROR}]", new[] { "event-b" } }
         };
 
@@ -270,6 +271,7 @@ namespace Program.Tests.CyneDex
         {
             _directory = Path.Combine(_root, "upload");
             var directory = new DirectoryInfoWrapper(Directory.CreateDirectory(_directory));
+            File.WriteAllText(Path.Combine(_directory, "customConfiguration"), "{\"prod\": {\"UploadConfiguration\": {\"ReadTimeoutMillis\": 200}}}");
             var configuration = new MetricsConfigurationHelper(new AssetFileParser(), directory);
             var serviceKpiReporter = new ServiceKpiReporter(configuration);
             var storageManager = new StorageManager(configuration, serviceKpiReporter, directory, Scheduler.Default);

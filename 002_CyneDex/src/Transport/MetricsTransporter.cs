@@ -92,11 +92,11 @@ namespace CyneDex.Transport
                     return await HandleResponse(responseMessage).ConfigureAwait(false);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
                 CyneDex.Log.Information("Metric transmission cancelled.");
-                // Cancellation is rethrown so that the manager's transmit methods can stop the
-                // upload pass.
+                // The caller's cancellation is rethrown so that the manager's transmit methods can
+                // stop the upload pass; a read timeout is an error result like any other.
                 throw;
             }
             catch (UriFormatException e)
