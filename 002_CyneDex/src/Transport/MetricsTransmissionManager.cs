@@ -466,11 +466,15 @@ namespace CyneDex.Transport
             var shutdownDisposable = new SingleAssignmentDisposable();
             shutdownDisposable.Disposable = _workScheduler.ScheduleAsync(async (scheduler, token) =>
             {
+                // TryAddCount returns false once Shutdown has brought the count to zero; the work
+                // then does not start, so no work runs that Shutdown does not wait for.
+                if (!_requestCountDownEvent.TryAddCount())
+                {
+                    return;
+                }
+
                 try
                 {
-                    // TryAddCount returns false once the count has reached zero. The finally block
-                    // still calls Signal, which then throws.
-                    _requestCountDownEvent.TryAddCount();
                     await work.Invoke().ConfigureAwait(false);
                 }
                 catch (Exception e)
