@@ -15,7 +15,7 @@ namespace CyneDex.Serializer
         /// </summary>
         public byte[] Serialize(IEnumerable<IonMetricEvent> ionMetricEvents)
         {
-            return Encoding.ASCII.GetBytes(
+            return Encoding.UTF8.GetBytes(
                 IonMetricEventConverter.ConvertIonMetricEventsToIonText(ionMetricEvents));
         }
 
