@@ -19,7 +19,7 @@ namespace CyneDex.Api
         /// or periods, where the last character is not a period. For example, "a", "ab.c" and "a_1"
         /// pass, while "a." and "1a" fail.
         /// </summary>
-        private static readonly Regex KeyValidationPattern = new Regex(@"^[a-zA-Z]$|^[a-zA-Z][a-zA-Z0-9_.]*[^.]$");
+        private static readonly Regex KeyValidationPattern = new Regex(@"^[a-zA-Z]$|^[a-zA-Z][a-zA-Z0-9_.]*[a-zA-Z0-9_]$");
         private static readonly Regex PatternMetricGroupId = new Regex(@"^[0-9a-z]{8}$");
         private static readonly Regex PatternSchemaId = new Regex(@"^[0-9a-z]{4}/\d+/[0-9a-f]{8}$");
 

@@ -58,6 +58,12 @@ namespace CyneDex.Kpi
 
         public void RecordKpiMetricEvents()
         {
+            // Without a service manager there is nothing to record to; the counts are kept.
+            if (_minervaServiceManager == null)
+            {
+                return;
+            }
+
             // The counts are cleared before recording, so anything reported meanwhile goes into
             // the next period.
             var metricEventMap = TransferToMetricEventAndClear();

@@ -217,7 +217,7 @@ namespace CyneDex.Metric
                 }
                 catch (Exception e)
                 {
-                    CyneDex.Log.Error(e, "exception happened when creating IonValue from datapoint {name} {type} {value}", dataPoint.Name, dataPoint.Value.GetType().Name, dataPoint.Value.Value);
+                    CyneDex.Log.Error(e, "exception happened when creating IonValue from datapoint {name} {type} {value}", dataPoint.Name, dataPoint.Value?.GetType().Name, dataPoint.Value?.Value);
                     _dataPointsValid = false;
                     break;
                 }

@@ -107,8 +107,11 @@ namespace CyneDex.Serializer
                     while (true)
                     {
                         var t = reader.MoveNext();
-                        if (t == Amazon.IonDotnet.IonType.None || t == Amazon.IonDotnet.IonType.Null)
+                        if (t == Amazon.IonDotnet.IonType.None)
                             break;
+                        // A field holding an untyped null is skipped.
+                        if (t == Amazon.IonDotnet.IonType.Null)
+                            continue;
 
                         // Each known field is read with its expected type whatever the actual
                         // type; fields that are absent stay null in the event.
@@ -215,7 +218,7 @@ namespace CyneDex.Serializer
                 while (true)
                 {
                     Amazon.IonDotnet.IonType t = reader.MoveNext();
-                    if (t == Amazon.IonDotnet.IonType.None || t == Amazon.IonDotnet.IonType.Null)
+                    if (t == Amazon.IonDotnet.IonType.None)
                         break;
 
                     string fieldName = reader.CurrentFieldName;

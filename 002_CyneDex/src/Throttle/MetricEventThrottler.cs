@@ -61,7 +61,7 @@ namespace CyneDex.Throttle
                     )
                     {
                         CyneDex.Log.Debug("MetricEventThrottler Drop metric event due to throttle. " +
-                            $"MetricGroupId={metricEvent.MetricEventId}" +
+                            $"MetricGroupId={metricGroupId}" +
                             $" SchemaId={metricEvent.SchemaId}");
                         return true;
                     }
