@@ -271,7 +271,7 @@ namespace Program.Tests.CyneDex
         {
             _directory = Path.Combine(_root, "upload");
             var directory = new DirectoryInfoWrapper(Directory.CreateDirectory(_directory));
-            File.WriteAllText(Path.Combine(_directory, "customConfiguration"), "{\"prod\": {\"UploadConfiguration\": {\"ReadTimeoutMillis\": 200}}}");
+            File.WriteAllText(Path.Combine(_directory, "customConfiguration"), "{\"prod\": {\"UploadConfiguration\": {\"ReadTimeoutMillis\": 500}}}");
             var configuration = new MetricsConfigurationHelper(new AssetFileParser(), directory);
             var serviceKpiReporter = new ServiceKpiReporter(configuration);
             var storageManager = new StorageManager(configuration, serviceKpiReporter, directory, Scheduler.Default);
