@@ -235,9 +235,9 @@ namespace CyneDex
             _remoteConfigurationManager.Shutdown();
             _periodicKpiReporter.Shutdown();
             _metricsTransmissionManager.Shutdown();
-            _storageManager.Shutdown();
             _batchCreatorManager.Shutdown();
             _kpiBatchCreator.Shutdown();
+            _storageManager.Shutdown();
         }
 
         /// <summary>
