@@ -158,8 +158,8 @@ namespace CyneDex.Storage
                 TotalSizeInByte += incSize;
                 TotalBatchFileCount += 1;
 
-                // Returns the bytes added minus the number of files purged, mixing bytes and a
-                // count; e.g. 500 bytes added with 2 files purged returns 498.
+                // Returns the bytes added minus the bytes purged, which the queues return; e.g. 500
+                // bytes added with two 60-byte files purged returns 380.
                 incSize -= batchCountDropped;
                 return incSize;
             }
@@ -307,7 +307,7 @@ namespace CyneDex.Storage
         }
 
         /// <summary>
-        /// Returns the number of batch files purged
+        /// Returns the number of bytes purged
         /// </summary>
         private long PurgeAtLeast(int maxStoragePriority, long purgeTarget)
         {
@@ -338,7 +338,7 @@ namespace CyneDex.Storage
         }
 
         /// <summary>
-        /// Returns the number of batch files purged
+        /// Returns the number of bytes purged
         /// </summary>
         private long PurgeOneFile(int maxStoragePriority)
         {
