@@ -464,6 +464,8 @@ namespace CyneDex.Transport
         private void EnqueueWork(Func<Task> work)
         {
             var shutdownDisposable = new SingleAssignmentDisposable();
+            // Added before the work is scheduled, so work that finishes at once removes it again.
+            _requestDisposable.Add(shutdownDisposable);
             shutdownDisposable.Disposable = _workScheduler.ScheduleAsync(async (scheduler, token) =>
             {
                 // TryAddCount returns false once Shutdown has brought the count to zero; the work
@@ -489,8 +491,6 @@ namespace CyneDex.Transport
                     _requestCountDownEvent.Signal();
                 }
             });
-
-            _requestDisposable.Add(shutdownDisposable);
         }  
     }
 }

@@ -88,8 +88,10 @@ namespace CyneDex.Transport
                 using (var request = new HttpRequestMessage(HttpMethod.Post, url))
                 {
                     AddHeaders(batch, request);
-                    var responseMessage = await GetHttpClient().SendAsync(request, token).ConfigureAwait(false);
-                    return await HandleResponse(responseMessage).ConfigureAwait(false);
+                    using (var responseMessage = await GetHttpClient().SendAsync(request, token).ConfigureAwait(false))
+                    {
+                        return await HandleResponse(responseMessage).ConfigureAwait(false);
+                    }
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested)

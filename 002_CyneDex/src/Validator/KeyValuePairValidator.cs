@@ -1,3 +1,4 @@
+using System.Text;
 using CyneDex.Api;
 using CyneDex.Configuration;
 using CyneDex.Kpi;
@@ -78,9 +79,8 @@ namespace CyneDex.Validator
                         continue;
                     }
 
-                    // Key size is measured in string characters, not encoded bytes, so non-ASCII
-                    // keys may exceed the byte limit without being caught.
-                    if (key.Length > maxKeySizeBytes)
+                    // Key size is measured in UTF-8 bytes, as the limit's name says.
+                    if (Encoding.UTF8.GetByteCount(key) > maxKeySizeBytes)
                     {
                         _serviceManager.ReportFailedApiValidationKpi(
                             metricEvent,
@@ -102,8 +102,8 @@ namespace CyneDex.Validator
                     }
 
                     // Total size sums keys and values of non-predefined pairs only, e.g. a
-                    // 5-character key with a 10-byte value adds 15.
-                    metricEventSize += key.Length + value.GetSizeInBytes();
+                    // 5-byte key with a 10-byte value adds 15.
+                    metricEventSize += Encoding.UTF8.GetByteCount(key) + value.GetSizeInBytes();
                 }
 
                 if (metricEventSize > maxMetricEventSize)
