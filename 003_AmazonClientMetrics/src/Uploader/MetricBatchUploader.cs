@@ -79,6 +79,11 @@ namespace Amazon.Client.Metrics.Uploader
             {
                 _feedbackProvider.OnError(ex);
             }
+            finally
+            {
+                request?.Dispose();
+                response?.Dispose();
+            }
         }
 
         /// <summary>
