@@ -4,6 +4,8 @@ namespace CyneDex.Identifiers.SchemaId.Attribute.Attributes
 
     /// <summary>
     /// An enumeration of attribute properties.
+    /// Members have implicit ordinal values, so inserting or reordering changes any stored numeric
+    /// value.
     /// </summary>
     public enum AttributeV2
     {
