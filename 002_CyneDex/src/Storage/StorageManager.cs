@@ -141,15 +141,15 @@ namespace CyneDex.Storage
 
                 // Size overflow takes precedence; only when size fits is the file-count limit
                 // checked, and then just one file is purged.
-                long batchCountDropped = 0;
+                long bytesPurged = 0;
                 // purge check
                 if (TotalSizeInByte + batchContent.Length > maxStorageSpaceBytes)
                 {
-                    batchCountDropped = PurgeAtLeast(storagePriority, batchContent.Length);
+                    bytesPurged = PurgeAtLeast(storagePriority, batchContent.Length);
                 }
                 else if (TotalBatchFileCount >= maxNumberOfBatchFiles)
                 {
-                    batchCountDropped = PurgeOneFile(storagePriority);
+                    bytesPurged = PurgeOneFile(storagePriority);
                 }
 
                 // The queue's returned size is added to the totals directly, without a
@@ -160,7 +160,7 @@ namespace CyneDex.Storage
 
                 // Returns the bytes added minus the bytes purged, which the queues return; e.g. 500
                 // bytes added with two 60-byte files purged returns 380.
-                incSize -= batchCountDropped;
+                incSize -= bytesPurged;
                 return incSize;
             }
         }
@@ -311,7 +311,7 @@ namespace CyneDex.Storage
         /// </summary>
         private long PurgeAtLeast(int maxStoragePriority, long purgeTarget)
         {
-            long batchCountPurged = 0;
+            long bytesPurged = 0;
             long targetPurgeSizeLeft = purgeTarget;
             for (int i = 0; i <= maxStoragePriority; ++i)
             {
@@ -319,13 +319,13 @@ namespace CyneDex.Storage
                 MapStoragePriorityToBatchQueue.TryGetValue(i, out queue);
                 if (queue != null)
                 {
-                    long batchCountPurgedOnceForCurrentQueue = queue.PurgeAtLeast(targetPurgeSizeLeft);
+                    long bytesPurgedFromQueue = queue.PurgeAtLeast(targetPurgeSizeLeft);
                     // update targetPurgeSizeLeft by the size of purged batches
-                    targetPurgeSizeLeft -= batchCountPurgedOnceForCurrentQueue;
+                    targetPurgeSizeLeft -= bytesPurgedFromQueue;
                     // update the number
-                    batchCountPurged += batchCountPurgedOnceForCurrentQueue;
+                    bytesPurged += bytesPurgedFromQueue;
 
-                    if (batchCountPurged >= purgeTarget)
+                    if (bytesPurged >= purgeTarget)
                     {
                         break;
                     }
@@ -334,7 +334,7 @@ namespace CyneDex.Storage
             // Totals are recomputed from the queues since the purge changed them outside
             // AddBatch's bookkeeping.
             RecalculateTotalSizeAndCount();
-            return batchCountPurged;
+            return bytesPurged;
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace CyneDex.Storage
         /// </summary>
         private long PurgeOneFile(int maxStoragePriority)
         {
-            long removedCount = 0;
+            long bytesPurged = 0;
             // Stops at the first queue that actually removed a file, again starting from priority
             // 0.
             for (int i = 0; i <= maxStoragePriority; ++i)
@@ -351,16 +351,16 @@ namespace CyneDex.Storage
                 MapStoragePriorityToBatchQueue.TryGetValue(i, out queue);
                 if (queue != null)
                 {
-                    long purgedOneFileCount = queue.PurgeOneFile();
-                    if (purgedOneFileCount > 0)
+                    long bytesPurgedFromQueue = queue.PurgeOneFile();
+                    if (bytesPurgedFromQueue > 0)
                     {
-                        removedCount += purgedOneFileCount;
+                        bytesPurged += bytesPurgedFromQueue;
                         break;
                     }
                 }
             }
             RecalculateTotalSizeAndCount();
-            return removedCount;
+            return bytesPurged;
         }
 
         private void PurgeExpiredBatches()
