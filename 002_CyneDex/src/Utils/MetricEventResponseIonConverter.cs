@@ -11,11 +11,7 @@ namespace CyneDex.Utils
     /// </summary>
     internal static class MetricEventResponseIonConverter
     {
-        /// <summary>
-        /// The constant name says group id, but the field read is "metricEventId", and the map is
-        /// keyed by that value.
-        /// </summary>
-        private const string ResponseFieldNameMetricGroupId = "metricEventId";
+        private const string ResponseFieldNameMetricEventId = "metricEventId";
         private const string ResponseFieldNameStatus = "status";
 
         /// <summary>
@@ -43,14 +39,14 @@ namespace CyneDex.Utils
                 if (reader.CurrentType == IonType.Struct)
                 {
                     reader.StepIn();
-                    IIonString groupIdString = null;
+                    IIonString metricEventIdString = null;
                     IIonSymbol statusSymbol = null;
                     while (reader.MoveNext() != IonType.None)
                     {
                         switch (reader.CurrentFieldName)
                         {
-                            case ResponseFieldNameMetricGroupId:
-                                groupIdString = (IIonString)
+                            case ResponseFieldNameMetricEventId:
+                                metricEventIdString = (IIonString)
                                     IonMetricEventConverter.RecursiveReadIonValueByIonType(reader, IonType.String);
                                 break;
                             case ResponseFieldNameStatus:
@@ -63,10 +59,10 @@ namespace CyneDex.Utils
                     }
 
                     //skip incomplete or invalid structs
-                    if (groupIdString != null && statusSymbol != null)
+                    if (metricEventIdString != null && statusSymbol != null)
                     {
                         //success
-                        responseMap[groupIdString.StringValue] = statusSymbol.StringValue;
+                        responseMap[metricEventIdString.StringValue] = statusSymbol.StringValue;
                     }
 
                     reader.StepOut();
