@@ -30,10 +30,10 @@ namespace CyneDex.Storage
             this._metricsConfigurationHelper = metricsConfigurationHelper;
             // The open-time clock starts at construction, so the first timed flush comes no sooner
             // than MaxBatchOpenTimeMillis after creation.
-            Interlocked.Exchange(ref _timeSinceLastPublish, DateTimeOffset.Now.ToUnixTimeMilliseconds());
+            Interlocked.Exchange(ref _timeLastPublish, DateTimeOffset.Now.ToUnixTimeMilliseconds());
         }
 
-        protected long _timeSinceLastPublish;
+        protected long _timeLastPublish;
         private Timer _timer;
 
         internal abstract void CheckBatchOpenTimeAndEnqueueIfReady();
@@ -90,7 +90,7 @@ namespace CyneDex.Storage
         internal bool MaxBatchOpenTimeReached()
         {
             long currentTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            long lastPublish = Interlocked.Read(ref _timeSinceLastPublish);
+            long lastPublish = Interlocked.Read(ref _timeLastPublish);
             // Wall-clock time is used, so a clock change can make a batch look older or newer than
             // it is.
             return (currentTime - lastPublish) >= _metricsConfigurationHelper.StorageConfiguration.MaxBatchOpenTimeMillis;
@@ -199,7 +199,7 @@ namespace CyneDex.Storage
                 TotalBatchSize = 0;
                 // Renewing the publish time restarts the open-time window, so a batch that filled
                 // up by size is not also flushed early by the timer.
-                Interlocked.Exchange(ref _timeSinceLastPublish, DateTimeOffset.Now.ToUnixTimeMilliseconds());
+                Interlocked.Exchange(ref _timeLastPublish, DateTimeOffset.Now.ToUnixTimeMilliseconds());
             }
         }
 
@@ -299,9 +299,9 @@ namespace CyneDex.Storage
 
         public void Flush()
         {
-            foreach (BatchCreator batchedCreator in MapStoragePriorityToBatchCreator.Values)
+            foreach (BatchCreator batchCreator in MapStoragePriorityToBatchCreator.Values)
             {
-                batchedCreator.EnqueueBatchForTransmission();
+                batchCreator.EnqueueBatchForTransmission();
             }
         }
 
@@ -652,7 +652,7 @@ namespace CyneDex.Storage
             _kpiMap.Clear();
 
             // 5. Renew timeLastPublish
-            Interlocked.Exchange(ref _timeSinceLastPublish, 
+            Interlocked.Exchange(ref _timeLastPublish, 
                 DateTimeOffset.Now.ToUnixTimeMilliseconds());
         }
 

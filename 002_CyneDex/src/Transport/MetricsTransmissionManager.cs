@@ -258,10 +258,10 @@ namespace CyneDex.Transport
 
                     // Even a 200 response can list events that failed one by one. Those events are
                     // rebuilt into a new batch under the same file name.
-                    var batchResponseBytes = CreateRetryableBatch(uploadResult.ResponsePayload, currentBatch.BatchContent);
-                    if (batchResponseBytes != null)
+                    var retryableBatchBytes = CreateRetryableBatch(uploadResult.ResponsePayload, currentBatch.BatchContent);
+                    if (retryableBatchBytes != null)
                     {
-                        retryableBatches.Enqueue(new SerializedBatch(batchResponseBytes, currentBatch.FileName));
+                        retryableBatches.Enqueue(new SerializedBatch(retryableBatchBytes, currentBatch.FileName));
                     }
                     break;
                 // The whole batch is dropped. Nothing is queued again.
@@ -350,7 +350,7 @@ namespace CyneDex.Transport
                 return null;
             }
 
-            var resolveEventsList = new List<IonMetricEvent>();
+            var retryableEvents = new List<IonMetricEvent>();
 
             foreach (var metricEvent in metricEvents)
             {
@@ -370,7 +370,7 @@ namespace CyneDex.Transport
                     case "SERVER_ERROR":
                         CyneDex.Log.Warning("An error occurred with code {errorCode} after uploading metric event with schema ID {schemaId}",
                             uploadResponse, schemaId);
-                        resolveEventsList.Add(metricEvent);
+                        retryableEvents.Add(metricEvent);
                         break;
                     case "SCHEMA_NOT_FOUND":
                     case "METRIC_DENIED":
@@ -383,20 +383,20 @@ namespace CyneDex.Transport
                     default:
                         CyneDex.Log.Warning("An error occurred with code {errorCode} after uploading metric with schema ID {schemaId}",
                             uploadResponse, schemaId);
-                        resolveEventsList.Add(metricEvent);
+                        retryableEvents.Add(metricEvent);
                         break;
                 }
             }
 
             // Returns null when no events need a retry, so an empty batch is never queued.
-            if (resolveEventsList.Count <= 0)
+            if (retryableEvents.Count <= 0)
             {
                 return null;
             }
 
             try
             {
-                var serializedBatch = _metricBatchSerializer.Serialize(resolveEventsList);
+                var serializedBatch = _metricBatchSerializer.Serialize(retryableEvents);
                 return serializedBatch;
             }
             catch (Exception e)

@@ -19,7 +19,7 @@ namespace CyneDex.Transport
     internal class MetricsTransporter : IMetricsTransporter
     {
         private const string OauthTokenHeader = "x-amz-access-token";
-        private const string DeviceTypeId = "x-amz-device-type";
+        private const string DeviceTypeHeader = "x-amz-device-type";
 
         private readonly HttpMessageHandler _httpMessageHandler;
         private readonly IMetricsConfigurationHelper _metricsConfigurationHelper;
@@ -130,7 +130,7 @@ namespace CyneDex.Transport
             request.Content = new ByteArrayContent(batch.BatchContent);
             request.Content.Headers.ContentType = mediaTypeHeader;
             request.Headers.Accept.Add(mediaTypeHeader);
-            request.Headers.Add(DeviceTypeId, _customDeviceUtil.DeviceType);
+            request.Headers.Add(DeviceTypeHeader, _customDeviceUtil.DeviceType);
             var oauthToken = GetOauthToken();
             // If the token is missing or fetching it failed, the request is sent without the token
             // header.
