@@ -23,9 +23,7 @@ namespace CyneDex.Configuration
         {
             // A null GroupId throws here, while a null SchemaId adds 0. For example, GroupId hash
             // 5 with no schema gives 5 * 31 = 155.
-            int result = GroupId.GetHashCode() * 31 + ( SchemaId?.GetHashCode() ?? 0 ) * 19;
-
-            return result;
+            return GroupId.GetHashCode() * 31 + ( SchemaId?.GetHashCode() ?? 0 ) * 19;
         }
 
         public override bool Equals(object obj)

@@ -58,11 +58,11 @@ namespace CyneDex.Metric
         /// </summary>
         private bool Equals(IonMetricEvent other)
         {
-            return ((IIonValue)MetricGroupId).IsEquivalentTo((IIonValue)other.MetricGroupId) &&
-                   ((IIonValue)MetricSchemaId).IsEquivalentTo((IIonValue)other.MetricSchemaId) &&
-                   ((IIonValue)ClientTimestamp).IsEquivalentTo((IIonValue)other.ClientTimestamp) &&
-                   ((IIonValue)MetricEventId).IsEquivalentTo((IIonValue)other.MetricEventId) &&
-                   ((IIonValue)KeyValuePairs).IsEquivalentTo((IIonValue)other.KeyValuePairs);
+            return MetricGroupId.IsEquivalentTo(other.MetricGroupId) &&
+                   MetricSchemaId.IsEquivalentTo(other.MetricSchemaId) &&
+                   ClientTimestamp.IsEquivalentTo(other.ClientTimestamp) &&
+                   MetricEventId.IsEquivalentTo(other.MetricEventId) &&
+                   KeyValuePairs.IsEquivalentTo(other.KeyValuePairs);
         }
 
         public override bool Equals(object obj)
@@ -212,7 +212,7 @@ namespace CyneDex.Metric
                 try
                 {
                     var sizedIonValue = CreateIonValue(dataPoint.Value);
-                    ((IIonStruct)_keyValuePairs).SetField(dataPoint.Name, sizedIonValue.IonValue);
+                    _keyValuePairs.SetField(dataPoint.Name, sizedIonValue.IonValue);
                     _totalDataPointSize += sizedIonValue.Size;
                 }
                 catch (Exception e)
@@ -233,10 +233,9 @@ namespace CyneDex.Metric
         {
             Validation.RequireNonNull(dataPointValue, "dataPointValue != null");
 
-            var ionValue = dataPointValue.IonValue;
             return new SizedIonValue
             {
-                IonValue = ionValue,
+                IonValue = dataPointValue.IonValue,
                 Size     = dataPointValue.GetSizeInBytes()
             };
         }

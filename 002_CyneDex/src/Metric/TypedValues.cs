@@ -274,8 +274,8 @@ namespace CyneDex.Metric
             var structValue = ValueFactory.NewEmptyStruct();
             var values = ValueFactory.NewEmptyList();
             var counts = ValueFactory.NewEmptyList();
-            ((IIonStruct)structValue).SetField(AggregationConstants.Values, values);
-            ((IIonStruct)structValue).SetField(AggregationConstants.Counts, counts);
+            structValue.SetField(AggregationConstants.Values, values);
+            structValue.SetField(AggregationConstants.Counts, counts);
 
             // Zip stops at the shorter sequence, so any surplus values or counts are not written.
             foreach (var (value, count) in Value.Values.Zip(Value.Counts, (value, count) => (value, count)))
@@ -317,8 +317,8 @@ namespace CyneDex.Metric
             var structValue = ValueFactory.NewEmptyStruct();
             var values = ValueFactory.NewEmptyList();
             var counts = ValueFactory.NewEmptyList();
-            ((IIonStruct)structValue).SetField(AggregationConstants.Values, values);
-            ((IIonStruct)structValue).SetField(AggregationConstants.Counts, counts);
+            structValue.SetField(AggregationConstants.Values, values);
+            structValue.SetField(AggregationConstants.Counts, counts);
 
             foreach (var (value, count) in Value.Values.Zip(Value.Counts, (value, count) => (value, count)))
             {

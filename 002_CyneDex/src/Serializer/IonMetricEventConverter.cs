@@ -160,11 +160,11 @@ namespace CyneDex.Serializer
             foreach (IonMetricEvent ionMetricEvent in ionMetricEvents)
             {
                 IIonValue ionStruct = IonValueFactory.NewEmptyStruct();
-                ((IIonStruct)ionStruct).SetField(IonFieldNameMetricGroupId, ionMetricEvent.MetricGroupId);
-                ((IIonStruct)ionStruct).SetField(IonFieldNameMetricSchemaId, ionMetricEvent.MetricSchemaId);
-                ((IIonStruct)ionStruct).SetField(IonFieldNameClientTimeStamp, ionMetricEvent.ClientTimestamp);
-                ((IIonStruct)ionStruct).SetField(IonFieldNameMetricEventId, ionMetricEvent.MetricEventId);
-                ((IIonStruct)ionStruct).SetField(IonFieldNameKeyValuePairs, ionMetricEvent.KeyValuePairs);
+                ionStruct.SetField(IonFieldNameMetricGroupId, ionMetricEvent.MetricGroupId);
+                ionStruct.SetField(IonFieldNameMetricSchemaId, ionMetricEvent.MetricSchemaId);
+                ionStruct.SetField(IonFieldNameClientTimeStamp, ionMetricEvent.ClientTimestamp);
+                ionStruct.SetField(IonFieldNameMetricEventId, ionMetricEvent.MetricEventId);
+                ionStruct.SetField(IonFieldNameKeyValuePairs, ionMetricEvent.KeyValuePairs);
 
                 ((IIonContainer)ionList).Add(ionStruct);
             }
@@ -229,7 +229,7 @@ namespace CyneDex.Serializer
                     }
                     else if (ionValue != null)
                     {
-                        ((IIonStruct)map).SetField(fieldName, ionValue);
+                        map.SetField(fieldName, ionValue);
                     }
                 }
 

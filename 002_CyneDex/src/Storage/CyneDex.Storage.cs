@@ -283,10 +283,8 @@ namespace CyneDex.Storage
         /// <returns></returns>
         private int GetStoragePriority(IonMetricEvent ionMetricEvent)
         {
-            // The schema id is read as Ion text, so MetricSchemaId must be a symbol or string.
-            SchemaId schemaId = new SchemaId(((IIonText) ionMetricEvent.MetricSchemaId).StringValue);
-            int storagePriority = schemaId.VersionedAttributes.GetIntegerValue(global::CyneDex.Identifiers.SchemaId.Attribute.Attributes.AttributeV2.StoragePriority);
-            return storagePriority;
+            SchemaId schemaId = new SchemaId(ionMetricEvent.MetricSchemaId.StringValue);
+            return schemaId.VersionedAttributes.GetIntegerValue(global::CyneDex.Identifiers.SchemaId.Attribute.Attributes.AttributeV2.StoragePriority);
         }
 
         public void Shutdown()
@@ -500,7 +498,7 @@ namespace CyneDex.Storage
                 // in the struct are skipped.
                 if (value.Type() == IonType.Int)
                 {
-                    string field = ((IIonValue)value).FieldNameSymbol.Text;
+                    string field = value.FieldNameSymbol.Text;
                     long localValue = ((IIonInt)value).LongValue;
                     if (mapKpiToValue.TryGetValue(field, out long preValue))
                     {

@@ -87,11 +87,10 @@ namespace CyneDex.Throttle
             // Refills at DefaultThrottleCredit per hour, capped at MaxThrottleCredit. Example:
             // with a default of 60 and 30 min elapsed from a credit of 0, the credit is 30.
             double timeElapsed = currentTimestampInMillis - profile.TimestampInMillis;
-            var currentCredit = Math.Min(
+            return Math.Min(
                 (DefaultThrottleCredit * timeElapsed / HourMilliSeconds) + profile.Credit,
                 MaxThrottleCredit
             );
-            return currentCredit;
         }
     }
 

@@ -396,8 +396,7 @@ namespace CyneDex.Transport
 
             try
             {
-                var serializedBatch = _metricBatchSerializer.Serialize(retryableEvents);
-                return serializedBatch;
+                return _metricBatchSerializer.Serialize(retryableEvents);
             }
             catch (Exception e)
             {
