@@ -282,13 +282,13 @@ namespace CyneDex
             {
                 // Every event reaching this point is counted, including KPI events and those later
                 // dropped for compliance.
-                _serviceKpiReporter.Report(KpiMetric.Ipc, "aminerva", 1);
+                _serviceKpiReporter.Report(KpiMetric.Ipc, KpiConstant.KpiMetricGroupId, 1);
                 // Client KPI events bypass the child-profile and opt-out checks and the
                 // predefined-value enrichment, and go to their own batch creator.
                 if (IsKpiMetric(ionMetricEvent))
                 {
                     _kpiBatchCreator.RecordClientKpiMetricEvent(ionMetricEvent);
-                    _serviceKpiReporter.Report(KpiMetric.RecordOnDisk, "aminerva", 1);
+                    _serviceKpiReporter.Report(KpiMetric.RecordOnDisk, KpiConstant.KpiMetricGroupId, 1);
                     return;
                 }
 
@@ -332,7 +332,7 @@ namespace CyneDex
                 // details are never added to a dropped event.
                 AddPredefinedValues(ionMetricEvent);
                 _batchCreatorManager.AddMetricEvent(ionMetricEvent);
-                _serviceKpiReporter.Report(KpiMetric.RecordOnDisk, "aminerva", 1);
+                _serviceKpiReporter.Report(KpiMetric.RecordOnDisk, KpiConstant.KpiMetricGroupId, 1);
             }
             catch (Exception e)
             {
@@ -346,12 +346,12 @@ namespace CyneDex
         {
             // Both the group must be "aminerva" and the schema identifier must match; the schema
             // version part is compared only through Identifier.
-            if (!ionMetricEvent.MetricGroupId.StringValue.Equals("aminerva"))
+            if (!ionMetricEvent.MetricGroupId.StringValue.Equals(KpiConstant.KpiMetricGroupId))
             {
                 return false;
             }
 
-            Identifiers.SchemaId.SchemaId kpiSchemaId = new Identifiers.SchemaId.SchemaId("ckpi/2/00f30233");
+            Identifiers.SchemaId.SchemaId kpiSchemaId = new Identifiers.SchemaId.SchemaId(KpiConstant.KpiMetricSchemaId);
             Identifiers.SchemaId.SchemaId metricSchemaId =
                 new Identifiers.SchemaId.SchemaId(ionMetricEvent.MetricSchemaId.StringValue);
 

@@ -90,8 +90,8 @@ namespace CyneDex.Kpi
                 var metricKpi             = entry.Value;
                 // One event per customer group, all filed under the KPI group with a fixed schema.
                 // The customer group travels as a string field.
-                var metricEvent = new MetricEvent(KpiConstant.KpiMetricGroupId, "ckpi/2/00f30233");
-                metricEvent.AddString("customerMetricGroupId", customerMetricGroupId);
+                var metricEvent = new MetricEvent(KpiConstant.KpiMetricGroupId, KpiConstant.KpiMetricSchemaId);
+                metricEvent.AddString(KpiConstant.CustomerMetricGroupId, customerMetricGroupId);
 
                 foreach (var metricKpiEntry in metricKpi)
                 {

@@ -310,7 +310,6 @@ namespace CyneDex.Storage
     /// </summary>
     internal class KpiBatchCreator : AbstractBatchCreatorScheduler, IKpiBatchCreator
     {
-        private static readonly string KpiDirectory = "KPI";
         private static readonly ValueFactory ValueFactory = new Amazon.IonDotnet.Tree.Impl.ValueFactory();
 
         private readonly DirectoryInfo _directoryOfKpi; 
@@ -333,13 +332,13 @@ namespace CyneDex.Storage
         /// <param name="serializedBatchDirectory">Folder where the Serialized MetricEvent batch is saved.<param>
         public KpiBatchCreator(IServiceKpiReporter serviceKpiReporter, 
             IMetricsConfigurationHelper metricsConfigurationHelper, IDirectoryInfo serializedBatchDirectory, 
-            ICustomDeviceUtil customDeviceUtil) : base(metricsConfigurationHelper, KpiDirectory)
+            ICustomDeviceUtil customDeviceUtil) : base(metricsConfigurationHelper, KpiConstant.KpiDirectory)
         {
             Validation.RequireNonNull(serviceKpiReporter, "serviceKPIReporter cannot be null.");
             Validation.RequireNonNull(serializedBatchDirectory, "dirOfMinerva cannot be null.");
             Validation.ValidateArgument(Directory.Exists(serializedBatchDirectory.FullName), "dirOfMinerva must be a valid directory.");
 
-            this._directoryOfKpi = new DirectoryInfo(Path.Combine(serializedBatchDirectory.FullName, KpiDirectory)); 
+            this._directoryOfKpi = new DirectoryInfo(Path.Combine(serializedBatchDirectory.FullName, KpiConstant.KpiDirectory)); 
             if (!Directory.Exists(_directoryOfKpi.FullName)) {
                 Directory.CreateDirectory(_directoryOfKpi.FullName);
             }
@@ -424,14 +423,14 @@ namespace CyneDex.Storage
             DateTimeOffset timeCreated = DateTimeOffset.Now;
             foreach (KeyValuePair<string, IDictionary<string, long>> entry in mapMetricGroupToKpiValues)
             {
-                IIonValue minervaName = ValueFactory.NewSymbol("aminerva");
-                IIonValue schemaId = ValueFactory.NewSymbol("ckpi/2/00f30233");
+                IIonValue minervaName = ValueFactory.NewSymbol(KpiConstant.KpiMetricGroupId);
+                IIonValue schemaId = ValueFactory.NewSymbol(KpiConstant.KpiMetricSchemaId);
 
                 //each metricValue, we will transform as a Struct
                 string customerMetricGroup = entry.Key;
                 IDictionary<string, long> kpiValues = entry.Value;
                 IIonValue attributes = ValueFactory.NewEmptyStruct();
-                attributes.SetField("customerMetricGroupId", 
+                attributes.SetField(KpiConstant.CustomerMetricGroupId, 
                     ValueFactory.NewSymbol(customerMetricGroup));
                 attributes.SetField(PredefinedMethods.GetKey(Predefined.DeviceType), 
                     ValueFactory.NewSymbol(deviceType));
@@ -474,7 +473,7 @@ namespace CyneDex.Storage
             foreach (IonMetricEvent ionMetricEvent in ionMetricEvents)
             {
                 IIonStruct struc = ionMetricEvent.KeyValuePairs;
-                string customerMetricGroupId = ((IIonText)struc.GetField("customerMetricGroupId")).StringValue;
+                string customerMetricGroupId = ((IIonText)struc.GetField(KpiConstant.CustomerMetricGroupId)).StringValue;
                 mapMetricGroupIdToKpiValues.TryGetValue(customerMetricGroupId, out IDictionary<string, long> kpiValues);
                 if (kpiValues == null)
                 {
@@ -516,7 +515,7 @@ namespace CyneDex.Storage
             lock (_lock)
             {
                 IIonStruct struc = ionMetricEvent.KeyValuePairs;
-                string customerMetricGroupId = ((IIonText)struc.GetField("customerMetricGroupId")).StringValue;
+                string customerMetricGroupId = ((IIonText)struc.GetField(KpiConstant.CustomerMetricGroupId)).StringValue;
                 // A new group map is a plain Dictionary; it is guarded only by _lock, not by the
                 // concurrent outer map.
                 _kpiMap.TryGetValue(customerMetricGroupId, out IDictionary<string, long> mapKpiToValue);

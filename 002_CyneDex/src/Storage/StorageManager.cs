@@ -199,7 +199,7 @@ namespace CyneDex.Storage
 
                 // read subdirectories as priority queues (0..15)
                 var priorityDirArr = (System.IO.Directory.GetDirectories(_rootDirectory.FullName)
-                                .Where(str => System.IO.Directory.Exists(str) && !Path.GetFileName(str).Equals("KPI")))
+                                .Where(str => System.IO.Directory.Exists(str) && !Path.GetFileName(str).Equals(KpiConstant.KpiDirectory)))
                                 .ToArray();
                 foreach (var dir in priorityDirArr)
                 {

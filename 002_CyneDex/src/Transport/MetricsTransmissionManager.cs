@@ -138,7 +138,7 @@ namespace CyneDex.Transport
         {
             // Every subdirectory except the one named exactly "KPI" is treated as application
             // metrics.
-            var directories = Directory.GetDirectories(_rootDirectory).Where(path => Path.GetFileName(path) != "KPI");
+            var directories = Directory.GetDirectories(_rootDirectory).Where(path => Path.GetFileName(path) != KpiConstant.KpiDirectory);
             return LoadMetricBatches(directories, "non_KPI");
         }
 
@@ -148,7 +148,7 @@ namespace CyneDex.Transport
         /// </summary>
         private List<BoundedBatchFileQueue> LoadKpiMetricBatches()
         {
-            var directories = Directory.GetDirectories(_rootDirectory).Where(path => Path.GetFileName(path) == "KPI");
+            var directories = Directory.GetDirectories(_rootDirectory).Where(path => Path.GetFileName(path) == KpiConstant.KpiDirectory);
             return LoadMetricBatches(directories, "KPI");
         }
 
