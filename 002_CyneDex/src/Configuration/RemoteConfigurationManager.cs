@@ -80,7 +80,7 @@ namespace CyneDex.Configuration
                         }
                         catch (Exception exception)
                         {
-                            CyneDex.Log.Error(exception, $"[RemoteConfigurationManager] Remote configuration refresh failed.");
+                            CyneDex.Log.Error(exception, $"[{Tag}] Remote configuration refresh failed.");
                         }
                         // The next run is rescheduled even after a failure, so a single error does
                         // not stop the refreshes.
@@ -146,7 +146,7 @@ namespace CyneDex.Configuration
             }
             catch (Exception exception)
             {
-                CyneDex.Log.Error(exception, $"[RemoteConfigurationManager] Failed to download remote configuration data.");
+                CyneDex.Log.Error(exception, $"[{Tag}] Failed to download remote configuration data.");
             }
 
             return null;
@@ -164,7 +164,7 @@ namespace CyneDex.Configuration
             }
             catch (Exception exception)
             {
-                CyneDex.Log.Error(exception, $"[RemoteConfigurationManager] Failed to write remote configuration to disk.");
+                CyneDex.Log.Error(exception, $"[{Tag}] Failed to write remote configuration to disk.");
             }
         }
 
@@ -191,7 +191,7 @@ namespace CyneDex.Configuration
             }
             catch (Exception exception)
             {
-                CyneDex.Log.Error(exception, $"[RemoteConfigurationManager] Failed to read remote configuration from disk.");
+                CyneDex.Log.Error(exception, $"[{Tag}] Failed to read remote configuration from disk.");
             }
         }
 

@@ -367,14 +367,14 @@ namespace CyneDex.Transport
                 // group.
                 switch (uploadResponse)
                 {
-                    case "SERVER_ERROR":
+                    case MetricEventResponseResult.ServerError:
                         CyneDex.Log.Warning("An error occurred with code {errorCode} after uploading metric event with schema ID {schemaId}",
                             uploadResponse, schemaId);
                         retryableEvents.Add(metricEvent);
                         break;
-                    case "SCHEMA_NOT_FOUND":
-                    case "METRIC_DENIED":
-                    case "VALIDATION_FAILURE":
+                    case MetricEventResponseResult.SchemaNotFound:
+                    case MetricEventResponseResult.MetricDenied:
+                    case MetricEventResponseResult.ValidationFailure:
                         CyneDex.Log.Error("An error occurred with code {errorCode} after uploading metric event with schema ID {schemaId}",
                             uploadResponse, schemaId);
                         var metricGroupId = metricEvent.MetricGroupId.StringValue;
