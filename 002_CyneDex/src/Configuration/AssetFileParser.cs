@@ -132,47 +132,47 @@ namespace CyneDex.Configuration
         /// </summary>
         private void SetFallbackConfiguration(JObject jsonObject) {
             try {
-                ValidationObject = jsonObject["ValidationConfiguration"].ToObject<JObject>();
-                ThrottleObject = jsonObject["ThrottleConfiguration"].ToObject<JObject>();
-                ThrottleHardLimitsObject = jsonObject["ThrottleConfigurationHardLimits"].ToObject<JObject>();
-                SamplingObject = jsonObject["SamplingConfiguration"].ToObject<JObject>();
-                DenyListObject = jsonObject["DenyListConfiguration"].ToObject<JObject>();
-                StorageObject = jsonObject["StorageConfiguration"].ToObject<JObject>();
-                UploadObject = jsonObject["UploadConfiguration"].ToObject<JObject>();
+                ValidationObject = jsonObject[MetricsConfigurationConstants.ValidationConfiguration].ToObject<JObject>();
+                ThrottleObject = jsonObject[MetricsConfigurationConstants.ThrottleConfiguration].ToObject<JObject>();
+                ThrottleHardLimitsObject = jsonObject[MetricsConfigurationConstants.ThrottleConfigurationHardLimits].ToObject<JObject>();
+                SamplingObject = jsonObject[MetricsConfigurationConstants.SamplingConfiguration].ToObject<JObject>();
+                DenyListObject = jsonObject[MetricsConfigurationConstants.DenylistConfiguration].ToObject<JObject>();
+                StorageObject = jsonObject[MetricsConfigurationConstants.StorageConfiguration].ToObject<JObject>();
+                UploadObject = jsonObject[MetricsConfigurationConstants.UploadConfiguration].ToObject<JObject>();
                 // A missing section yields a null token here and throws, which the catch below
                 // turns into a logged error.
-                BlockList = jsonObject["MetricsBlocklist"].ToObject<JArray>();
-                MaxKeyValuePairCount = ValidationObject["MaxKeyValuePairCount"].Value<int>();
-                MaxMetricEventSizeBytes = ValidationObject["MaxMetricEventSizeBytes"].Value<int>();
-                MaxKeySizeBytes = ValidationObject["MaxKeySizeBytes"].Value<int>();
-                MaxValueSizeBytes = ValidationObject["MaxValueSizeBytes"].Value<int>();
-                ThrottleSwitch = ThrottleObject["ThrottleSwitch"].Value<int>();
-                MaxThrottleCredit = ThrottleObject["MaxThrottleCredit"].Value<int>();
-                DefaultThrottleCreditHour = ThrottleObject["DefaultThrottleCreditHour"].Value<int>();
-                ThrottleSwitchHardLimit = ThrottleHardLimitsObject["ThrottleSwitchHardLimit"].Value<int>();
-                MaxThrottleCreditHardLimit = ThrottleHardLimitsObject["MaxThrottleCreditHardLimit"].Value<int>();
-                DefaultThrottleCreditHourHardLimit = ThrottleHardLimitsObject["DefaultThrottleCreditHourHardLimit"].Value<int>();
-                DefaultSamplingRate = SamplingObject["DefaultSamplingRate"].Value<int>();
+                BlockList = jsonObject[MetricsConfigurationConstants.BlockListConfiguration].ToObject<JArray>();
+                MaxKeyValuePairCount = ValidationObject[MetricsConfigurationConstants.MaxKeyValuePairCount].Value<int>();
+                MaxMetricEventSizeBytes = ValidationObject[MetricsConfigurationConstants.MaxMetricEventSizeBytes].Value<int>();
+                MaxKeySizeBytes = ValidationObject[MetricsConfigurationConstants.MaxKeySizeBytes].Value<int>();
+                MaxValueSizeBytes = ValidationObject[MetricsConfigurationConstants.MaxValueSizeBytes].Value<int>();
+                ThrottleSwitch = ThrottleObject[MetricsConfigurationConstants.ThrottleSwitch].Value<int>();
+                MaxThrottleCredit = ThrottleObject[MetricsConfigurationConstants.MaxThrottleCredit].Value<int>();
+                DefaultThrottleCreditHour = ThrottleObject[MetricsConfigurationConstants.DefaultThrottleCreditHour].Value<int>();
+                ThrottleSwitchHardLimit = ThrottleHardLimitsObject[MetricsConfigurationConstants.ThrottleSwitchHardLimit].Value<int>();
+                MaxThrottleCreditHardLimit = ThrottleHardLimitsObject[MetricsConfigurationConstants.MaxThrottleCreditHardLimit].Value<int>();
+                DefaultThrottleCreditHourHardLimit = ThrottleHardLimitsObject[MetricsConfigurationConstants.DefaultThrottleCreditHourHardLimit].Value<int>();
+                DefaultSamplingRate = SamplingObject[MetricsConfigurationConstants.DefaultSamplingRate].Value<int>();
                 // ToString is used, so the bit string is kept exactly as written, with leading
                 // zeros, rather than being read as a number.
-                DenyListBits = DenyListObject["DenyListBits"].ToString();
-                BitsSize = DenyListObject["BitsSize"].Value<int>();
-                MaxBatchOpenTimeMillis = StorageObject["MaxBatchOpenTimeMillis"].Value<long>();
-                CheckBatchOpenTimeMillis = StorageObject["CheckBatchOpenTimeMillis"].Value<long>();
-                MaxBatchEntries = StorageObject["MaxBatchEntries"].Value<long>();
-                MaxBatchSizeBytes = StorageObject["MaxBatchSizeBytes"].Value<long>();
-                MaxStorageSpaceBytes = StorageObject["MaxStorageSpaceBytes"].Value<long>();
-                MaxNumberOfBatchFiles = StorageObject["MaxNumberOfBatchFiles"].Value<long>();
-                ExpiryTimeMillis = StorageObject["ExpiryTimeMillis"].Value<long>();
-                PurgePeriodMillis = StorageObject["PurgePeriodMillis"].Value<long>();
-                TransmissionPeriodMillis = StorageObject["TransmissionPeriodMillis"].Value<long>();
-                UrlEndpoint = UploadObject["UrlEndpoint"].ToString();
-                IonFormat = UploadObject["IonFormat"].ToString();
-                ConnectTimeoutMillis = UploadObject["ConnectTimeoutMillis"].Value<int>();
-                ReadTimeoutMillis = UploadObject["ReadTimeoutMillis"].Value<int>();
-                WakeLockTimeoutMillis = UploadObject["WakeLockTimeoutMillis"].Value<long>();
+                DenyListBits = DenyListObject[MetricsConfigurationConstants.DenyListBits].ToString();
+                BitsSize = DenyListObject[MetricsConfigurationConstants.BitsSize].Value<int>();
+                MaxBatchOpenTimeMillis = StorageObject[MetricsConfigurationConstants.MaxBatchOpenTimeMillis].Value<long>();
+                CheckBatchOpenTimeMillis = StorageObject[MetricsConfigurationConstants.CheckBatchOpenTimeMillis].Value<long>();
+                MaxBatchEntries = StorageObject[MetricsConfigurationConstants.MaxBatchEntries].Value<long>();
+                MaxBatchSizeBytes = StorageObject[MetricsConfigurationConstants.MaxBatchSizeBytes].Value<long>();
+                MaxStorageSpaceBytes = StorageObject[MetricsConfigurationConstants.MaxStorageSpaceBytes].Value<long>();
+                MaxNumberOfBatchFiles = StorageObject[MetricsConfigurationConstants.MaxNumberOfBatchFiles].Value<long>();
+                ExpiryTimeMillis = StorageObject[MetricsConfigurationConstants.ExpiryTimeMillis].Value<long>();
+                PurgePeriodMillis = StorageObject[MetricsConfigurationConstants.PurgePeriodMillis].Value<long>();
+                TransmissionPeriodMillis = StorageObject[MetricsConfigurationConstants.TransmissionPeriodMillis].Value<long>();
+                UrlEndpoint = UploadObject[MetricsConfigurationConstants.UrlEndpoint].ToString();
+                IonFormat = UploadObject[MetricsConfigurationConstants.IonFormat].ToString();
+                ConnectTimeoutMillis = UploadObject[MetricsConfigurationConstants.ConnectTimeoutMillis].Value<int>();
+                ReadTimeoutMillis = UploadObject[MetricsConfigurationConstants.ReadTimeoutMillis].Value<int>();
+                WakeLockTimeoutMillis = UploadObject[MetricsConfigurationConstants.WakeLockTimeoutMillis].Value<long>();
                 // The JSON key is spelled "KPIRegion", unlike the property name.
-                KpiRegion = UploadObject["KPIRegion"].ToString();
+                KpiRegion = UploadObject[MetricsConfigurationConstants.KpiRegion].ToString();
             }
             catch (Exception e)
             {
@@ -242,12 +242,12 @@ namespace CyneDex.Configuration
             if (IsDebugModeEnabled())
             {
                 CyneDex.Log.Information("Debug mode is turned on, and using Devo configuration.");
-                return metricsConfigurationJson["devo"]?.ToObject<JObject>();
+                return metricsConfigurationJson[MetricsConfigurationConstants.DevoDomain]?.ToObject<JObject>();
             }
             else
             {
                 CyneDex.Log.Information("Debug mode is turned off, and using Prod configuration.");
-                return metricsConfigurationJson["prod"]?.ToObject<JObject>();
+                return metricsConfigurationJson[MetricsConfigurationConstants.ProdDomain]?.ToObject<JObject>();
             }
         }
 

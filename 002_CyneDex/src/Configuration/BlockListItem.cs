@@ -8,9 +8,9 @@ namespace CyneDex.Configuration
     /// </summary>
     internal class BlockListItem
     {
-        [JsonProperty("metricGroupId")]
+        [JsonProperty(MetricsConfigurationConstants.BlockListGroup)]
         public string GroupId { get; }
-        [JsonProperty("schemaId")]
+        [JsonProperty(MetricsConfigurationConstants.BlockListSchema)]
         public string SchemaId { get; }
 
         public BlockListItem( string groupId, string schemaId = null )

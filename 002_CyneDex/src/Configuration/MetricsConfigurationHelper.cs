@@ -70,7 +70,7 @@ namespace CyneDex.Configuration
             // The custom file is read only here, at construction. Later remote refreshes never
             // replace the custom storage or upload values, because the properties keep preferring
             // them.
-            var customConfigurationPath = Path.Combine(rootDirectory.FullName, ("customConfiguration"));
+            var customConfigurationPath = Path.Combine(rootDirectory.FullName, MetricsConfigurationConstants.CustomConfigurationFileName);
             if (File.Exists(customConfigurationPath))
             {
                 var customStarterObject = _assetFileParser.ParseMetricsConfigurationFromFile(customConfigurationPath);
@@ -138,13 +138,13 @@ namespace CyneDex.Configuration
         private void SetValidationConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var validationObject = GetOrDefault<JObject>(jsonObject, "ValidationConfiguration", _assetFileParser.ValidationObject);
+            var validationObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.ValidationConfiguration, _assetFileParser.ValidationObject);
             // A missing field falls back to the parser's value, not to the current setting. A
             // partial remote object therefore resets the unlisted fields.
-            var maxKeyValuePairCount = GetOrDefault<int>(validationObject, "MaxKeyValuePairCount", _assetFileParser.MaxKeyValuePairCount);
-            var maxMetricEventSizeBytes = GetOrDefault<int>(validationObject, "MaxMetricEventSizeBytes", _assetFileParser.MaxMetricEventSizeBytes);
-            var maxKeySizeBytes = GetOrDefault<int>(validationObject, "MaxKeySizeBytes", _assetFileParser.MaxKeySizeBytes);
-            var maxValueSizeBytes = GetOrDefault<int>(validationObject, "MaxValueSizeBytes", _assetFileParser.MaxValueSizeBytes);
+            var maxKeyValuePairCount = GetOrDefault<int>(validationObject, MetricsConfigurationConstants.MaxKeyValuePairCount, _assetFileParser.MaxKeyValuePairCount);
+            var maxMetricEventSizeBytes = GetOrDefault<int>(validationObject, MetricsConfigurationConstants.MaxMetricEventSizeBytes, _assetFileParser.MaxMetricEventSizeBytes);
+            var maxKeySizeBytes = GetOrDefault<int>(validationObject, MetricsConfigurationConstants.MaxKeySizeBytes, _assetFileParser.MaxKeySizeBytes);
+            var maxValueSizeBytes = GetOrDefault<int>(validationObject, MetricsConfigurationConstants.MaxValueSizeBytes, _assetFileParser.MaxValueSizeBytes);
             _validationConfiguration = new ValidationConfiguration(
                 maxKeyValuePairCount,
                 maxMetricEventSizeBytes,
@@ -159,12 +159,12 @@ namespace CyneDex.Configuration
         private void SetThrottleConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var throttleObject = GetOrDefault<JObject>(jsonObject, "ThrottleConfiguration", _assetFileParser.ThrottleObject);
-            var throttleSwitch = GetOrDefault<int>(throttleObject, "ThrottleSwitch", _assetFileParser.ThrottleSwitch);
-            var maxThrottleCredit = GetOrDefault<int>(throttleObject, "MaxThrottleCredit", _assetFileParser.MaxThrottleCredit);
+            var throttleObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.ThrottleConfiguration, _assetFileParser.ThrottleObject);
+            var throttleSwitch = GetOrDefault<int>(throttleObject, MetricsConfigurationConstants.ThrottleSwitch, _assetFileParser.ThrottleSwitch);
+            var maxThrottleCredit = GetOrDefault<int>(throttleObject, MetricsConfigurationConstants.MaxThrottleCredit, _assetFileParser.MaxThrottleCredit);
             var defaultThrottleCreditHour = GetOrDefault<int>(
                 throttleObject,
-                "DefaultThrottleCreditHour",
+                MetricsConfigurationConstants.DefaultThrottleCreditHour,
                 _assetFileParser.DefaultThrottleCreditHour);
             _throttleConfiguration = new ThrottleConfiguration(throttleSwitch, maxThrottleCredit, defaultThrottleCreditHour);
         }
@@ -176,12 +176,12 @@ namespace CyneDex.Configuration
         private void SetThrottleHardLimitsConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var throttleHardLimitsObject = GetOrDefault<JObject>(jsonObject, "ThrottleConfigurationHardLimits", _assetFileParser.ThrottleHardLimitsObject);
-            var throttleSwitchHardLimit = GetOrDefault<int>(throttleHardLimitsObject, "ThrottleSwitchHardLimit", _assetFileParser.ThrottleSwitchHardLimit);
-            var maxThrottleCreditHardLimit = GetOrDefault<int>(throttleHardLimitsObject, "MaxThrottleCreditHardLimit", _assetFileParser.MaxThrottleCreditHardLimit);
+            var throttleHardLimitsObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.ThrottleConfigurationHardLimits, _assetFileParser.ThrottleHardLimitsObject);
+            var throttleSwitchHardLimit = GetOrDefault<int>(throttleHardLimitsObject, MetricsConfigurationConstants.ThrottleSwitchHardLimit, _assetFileParser.ThrottleSwitchHardLimit);
+            var maxThrottleCreditHardLimit = GetOrDefault<int>(throttleHardLimitsObject, MetricsConfigurationConstants.MaxThrottleCreditHardLimit, _assetFileParser.MaxThrottleCreditHardLimit);
             var defaultThrottleCreditHourHardLimit = GetOrDefault<int>(
                 throttleHardLimitsObject,
-                "DefaultThrottleCreditHourHardLimit",
+                MetricsConfigurationConstants.DefaultThrottleCreditHourHardLimit,
                 _assetFileParser.DefaultThrottleCreditHourHardLimit);
             // The hard limits are built with the plain constructor, so they are validated but not
             // clamped. If they fail validation, every property stays 0.
@@ -204,8 +204,8 @@ namespace CyneDex.Configuration
         private void SetSamplingConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var samplingObject = GetOrDefault<JObject>(jsonObject, "SamplingConfiguration", _assetFileParser.SamplingObject);
-            var defaultSamplingRate = GetOrDefault<int>(samplingObject, "DefaultSamplingRate", _assetFileParser.DefaultSamplingRate);
+            var samplingObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.SamplingConfiguration, _assetFileParser.SamplingObject);
+            var defaultSamplingRate = GetOrDefault<int>(samplingObject, MetricsConfigurationConstants.DefaultSamplingRate, _assetFileParser.DefaultSamplingRate);
             _samplingConfiguration = new SamplingConfiguration(defaultSamplingRate);
         }
 
@@ -216,10 +216,10 @@ namespace CyneDex.Configuration
         private void SetDenyListConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var denyListObject = GetOrDefault<JObject>(jsonObject, "DenyListConfiguration", _assetFileParser.DenyListObject);
+            var denyListObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.DenylistConfiguration, _assetFileParser.DenyListObject);
             // The string and size are passed through unchanged; this method does not check them.
-            var denyListBits = GetOrDefault<string>(denyListObject, "DenyListBits", _assetFileParser.DenyListBits);
-            var bitsSize = GetOrDefault<int>(denyListObject, "BitsSize", _assetFileParser.BitsSize);
+            var denyListBits = GetOrDefault<string>(denyListObject, MetricsConfigurationConstants.DenyListBits, _assetFileParser.DenyListBits);
+            var bitsSize = GetOrDefault<int>(denyListObject, MetricsConfigurationConstants.BitsSize, _assetFileParser.BitsSize);
             _denyListConfiguration = new DenyListConfiguration(denyListBits, bitsSize);
         }
 
@@ -230,16 +230,16 @@ namespace CyneDex.Configuration
         private void SetStorageConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var storageObject = GetOrDefault<JObject>(jsonObject, "StorageConfiguration", _assetFileParser.StorageObject);
-            var maxBatchOpenTimeMillis = GetOrDefault<long>(storageObject, "MaxBatchOpenTimeMillis", _assetFileParser.MaxBatchOpenTimeMillis);
-            var checkBatchOpenTimeMillis = GetOrDefault<long>(storageObject, "CheckBatchOpenTimeMillis", _assetFileParser.CheckBatchOpenTimeMillis);
-            var maxBatchEntries = GetOrDefault<long>(storageObject, "MaxBatchEntries", _assetFileParser.MaxBatchEntries);
-            var maxBatchSizeBytes = GetOrDefault<long>(storageObject, "MaxBatchSizeBytes", _assetFileParser.MaxBatchSizeBytes);
-            var maxStorageSpaceBytes = GetOrDefault<long>(storageObject, "MaxStorageSpaceBytes", _assetFileParser.MaxStorageSpaceBytes);
-            var maxNumberOfBatchFiles = GetOrDefault<long>(storageObject, "MaxNumberOfBatchFiles", _assetFileParser.MaxNumberOfBatchFiles);
-            var expiryTimeMillis = GetOrDefault<long>(storageObject, "ExpiryTimeMillis", _assetFileParser.ExpiryTimeMillis);
-            var purgePeriodMillis = GetOrDefault<long>(storageObject, "PurgePeriodMillis", _assetFileParser.PurgePeriodMillis);
-            var transmissionPeriodMillis = GetOrDefault<long>(storageObject, "TransmissionPeriodMillis", _assetFileParser.TransmissionPeriodMillis);
+            var storageObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.StorageConfiguration, _assetFileParser.StorageObject);
+            var maxBatchOpenTimeMillis = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.MaxBatchOpenTimeMillis, _assetFileParser.MaxBatchOpenTimeMillis);
+            var checkBatchOpenTimeMillis = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.CheckBatchOpenTimeMillis, _assetFileParser.CheckBatchOpenTimeMillis);
+            var maxBatchEntries = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.MaxBatchEntries, _assetFileParser.MaxBatchEntries);
+            var maxBatchSizeBytes = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.MaxBatchSizeBytes, _assetFileParser.MaxBatchSizeBytes);
+            var maxStorageSpaceBytes = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.MaxStorageSpaceBytes, _assetFileParser.MaxStorageSpaceBytes);
+            var maxNumberOfBatchFiles = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.MaxNumberOfBatchFiles, _assetFileParser.MaxNumberOfBatchFiles);
+            var expiryTimeMillis = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.ExpiryTimeMillis, _assetFileParser.ExpiryTimeMillis);
+            var purgePeriodMillis = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.PurgePeriodMillis, _assetFileParser.PurgePeriodMillis);
+            var transmissionPeriodMillis = GetOrDefault<long>(storageObject, MetricsConfigurationConstants.TransmissionPeriodMillis, _assetFileParser.TransmissionPeriodMillis);
             _storageConfiguration = new StorageConfiguration(
                 maxBatchOpenTimeMillis,
                 checkBatchOpenTimeMillis,
@@ -259,13 +259,13 @@ namespace CyneDex.Configuration
         private void SetUploadConfiguration(JObject jsonObject)
         {
             // Parse the JSON configuration and create config objects.
-            var uploadObject = GetOrDefault<JObject>(jsonObject, "UploadConfiguration", _assetFileParser.UploadObject);
-            var urlEndpoint = GetOrDefault<string>(uploadObject, "UrlEndpoint", _assetFileParser.UrlEndpoint);
-            var ionFormat = GetOrDefault<string>(uploadObject, "IonFormat", _assetFileParser.IonFormat);
-            var connectTimeoutMillis = GetOrDefault<int>(uploadObject, "ConnectTimeoutMillis", _assetFileParser.ConnectTimeoutMillis);
-            var readTimeoutMillis = GetOrDefault<int>(uploadObject, "ReadTimeoutMillis", _assetFileParser.ReadTimeoutMillis);
-            var wakeLockTimeoutMillis = GetOrDefault<long>(uploadObject, "WakeLockTimeoutMillis", _assetFileParser.WakeLockTimeoutMillis);
-            var kpiRegion = GetOrDefault<string>(uploadObject, "KPIRegion", _assetFileParser.KpiRegion);
+            var uploadObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.UploadConfiguration, _assetFileParser.UploadObject);
+            var urlEndpoint = GetOrDefault<string>(uploadObject, MetricsConfigurationConstants.UrlEndpoint, _assetFileParser.UrlEndpoint);
+            var ionFormat = GetOrDefault<string>(uploadObject, MetricsConfigurationConstants.IonFormat, _assetFileParser.IonFormat);
+            var connectTimeoutMillis = GetOrDefault<int>(uploadObject, MetricsConfigurationConstants.ConnectTimeoutMillis, _assetFileParser.ConnectTimeoutMillis);
+            var readTimeoutMillis = GetOrDefault<int>(uploadObject, MetricsConfigurationConstants.ReadTimeoutMillis, _assetFileParser.ReadTimeoutMillis);
+            var wakeLockTimeoutMillis = GetOrDefault<long>(uploadObject, MetricsConfigurationConstants.WakeLockTimeoutMillis, _assetFileParser.WakeLockTimeoutMillis);
+            var kpiRegion = GetOrDefault<string>(uploadObject, MetricsConfigurationConstants.KpiRegion, _assetFileParser.KpiRegion);
             _uploadConfiguration = new UploadConfiguration(urlEndpoint, ionFormat, connectTimeoutMillis, readTimeoutMillis, wakeLockTimeoutMillis, kpiRegion);
         }
 
@@ -276,22 +276,22 @@ namespace CyneDex.Configuration
         private void SetCustomStorageConfiguration(JObject jsonObject)
         {
             // A file without this key leaves any earlier custom storage settings unchanged.
-            if (jsonObject == null || !jsonObject.ContainsKey("StorageConfiguration"))
+            if (jsonObject == null || !jsonObject.ContainsKey(MetricsConfigurationConstants.StorageConfiguration))
             {
                 return;
             }
 
             // Original storage configuration will be used if any field is missing.
-            var customStorageObject = jsonObject["StorageConfiguration"].Value<JObject>();
-            var maxBatchOpenTimeMillis = GetOrDefault<long>(customStorageObject, "MaxBatchOpenTimeMillis", _assetFileParser.MaxBatchOpenTimeMillis);
-            var checkBatchOpenTimeMillis = GetOrDefault<long>(customStorageObject, "CheckBatchOpenTimeMillis", _assetFileParser.CheckBatchOpenTimeMillis);
-            var maxBatchEntries = GetOrDefault<long>(customStorageObject, "MaxBatchEntries", _assetFileParser.MaxBatchEntries);
-            var maxBatchSizeBytes = GetOrDefault<long>(customStorageObject, "MaxBatchSizeBytes", _assetFileParser.MaxBatchSizeBytes);
-            var maxStorageSpaceBytes = GetOrDefault<long>(customStorageObject, "MaxStorageSpaceBytes", _assetFileParser.MaxStorageSpaceBytes);
-            var maxNumberOfBatchFiles = GetOrDefault<long>(customStorageObject, "MaxNumberOfBatchFiles", _assetFileParser.MaxNumberOfBatchFiles);
-            var expiryTimeMillis = GetOrDefault<long>(customStorageObject, "ExpiryTimeMillis", _assetFileParser.ExpiryTimeMillis);
-            var purgePeriodMillis = GetOrDefault<long>(customStorageObject, "PurgePeriodMillis", _assetFileParser.PurgePeriodMillis);
-            var transmissionPeriodMillis = GetOrDefault<long>(customStorageObject, "TransmissionPeriodMillis", _assetFileParser.TransmissionPeriodMillis);
+            var customStorageObject = jsonObject[MetricsConfigurationConstants.StorageConfiguration].Value<JObject>();
+            var maxBatchOpenTimeMillis = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.MaxBatchOpenTimeMillis, _assetFileParser.MaxBatchOpenTimeMillis);
+            var checkBatchOpenTimeMillis = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.CheckBatchOpenTimeMillis, _assetFileParser.CheckBatchOpenTimeMillis);
+            var maxBatchEntries = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.MaxBatchEntries, _assetFileParser.MaxBatchEntries);
+            var maxBatchSizeBytes = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.MaxBatchSizeBytes, _assetFileParser.MaxBatchSizeBytes);
+            var maxStorageSpaceBytes = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.MaxStorageSpaceBytes, _assetFileParser.MaxStorageSpaceBytes);
+            var maxNumberOfBatchFiles = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.MaxNumberOfBatchFiles, _assetFileParser.MaxNumberOfBatchFiles);
+            var expiryTimeMillis = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.ExpiryTimeMillis, _assetFileParser.ExpiryTimeMillis);
+            var purgePeriodMillis = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.PurgePeriodMillis, _assetFileParser.PurgePeriodMillis);
+            var transmissionPeriodMillis = GetOrDefault<long>(customStorageObject, MetricsConfigurationConstants.TransmissionPeriodMillis, _assetFileParser.TransmissionPeriodMillis);
             // If any field is invalid, the object is still stored, with all values 0. Because it
             // is not null, it still overrides the remote storage settings.
             _customStorageConfiguration = new StorageConfiguration(
@@ -312,19 +312,19 @@ namespace CyneDex.Configuration
         /// <param name="jsonObject"> Starter Config.</param>
         private void SetCustomUploadConfiguration(JObject jsonObject)
         {
-            if (jsonObject == null || !jsonObject.ContainsKey("UploadConfiguration"))
+            if (jsonObject == null || !jsonObject.ContainsKey(MetricsConfigurationConstants.UploadConfiguration))
             {
                 return;
             }
 
             // Original upload configuration will be used if any field is missing.
-            var customUploadObject = jsonObject["UploadConfiguration"].Value<JObject>();
-            var urlEndpoint = GetOrDefault<string>(customUploadObject, "UrlEndpoint", _assetFileParser.UrlEndpoint);
-            var ionFormat = GetOrDefault<string>(customUploadObject, "IonFormat", _assetFileParser.IonFormat);
-            var connectTimeoutMillis = GetOrDefault<int>(customUploadObject, "ConnectTimeoutMillis", _assetFileParser.ConnectTimeoutMillis);
-            var readTimeoutMillis = GetOrDefault<int>(customUploadObject, "ReadTimeoutMillis", _assetFileParser.ReadTimeoutMillis);
-            var wakeLockTimeoutMillis = GetOrDefault<long>(customUploadObject, "WakeLockTimeoutMillis", _assetFileParser.WakeLockTimeoutMillis);
-            var kpiRegion = GetOrDefault<string>(customUploadObject, "KPIRegion", _assetFileParser.KpiRegion);
+            var customUploadObject = jsonObject[MetricsConfigurationConstants.UploadConfiguration].Value<JObject>();
+            var urlEndpoint = GetOrDefault<string>(customUploadObject, MetricsConfigurationConstants.UrlEndpoint, _assetFileParser.UrlEndpoint);
+            var ionFormat = GetOrDefault<string>(customUploadObject, MetricsConfigurationConstants.IonFormat, _assetFileParser.IonFormat);
+            var connectTimeoutMillis = GetOrDefault<int>(customUploadObject, MetricsConfigurationConstants.ConnectTimeoutMillis, _assetFileParser.ConnectTimeoutMillis);
+            var readTimeoutMillis = GetOrDefault<int>(customUploadObject, MetricsConfigurationConstants.ReadTimeoutMillis, _assetFileParser.ReadTimeoutMillis);
+            var wakeLockTimeoutMillis = GetOrDefault<long>(customUploadObject, MetricsConfigurationConstants.WakeLockTimeoutMillis, _assetFileParser.WakeLockTimeoutMillis);
+            var kpiRegion = GetOrDefault<string>(customUploadObject, MetricsConfigurationConstants.KpiRegion, _assetFileParser.KpiRegion);
 
             // As with storage, an invalid combination still stores an object whose strings are
             // null. It overrides the remote upload settings even so.
@@ -338,17 +338,17 @@ namespace CyneDex.Configuration
         private void SetCustomThrottleConfiguration(JObject jsonObject)
         {
             // A file without this key leaves the throttle settings to the defaults and remote.
-            if (jsonObject == null || !jsonObject.ContainsKey("ThrottleConfiguration"))
+            if (jsonObject == null || !jsonObject.ContainsKey(MetricsConfigurationConstants.ThrottleConfiguration))
             {
                 return;
             }
 
-            var throttleObject = GetOrDefault<JObject>(jsonObject, "ThrottleConfiguration", _assetFileParser.ThrottleObject);
-            var throttleSwitch = GetOrDefault<int>(throttleObject, "ThrottleSwitch", _assetFileParser.ThrottleSwitch);
-            var maxThrottleCredit = GetOrDefault<int>(throttleObject, "MaxThrottleCredit", _assetFileParser.MaxThrottleCredit);
+            var throttleObject = GetOrDefault<JObject>(jsonObject, MetricsConfigurationConstants.ThrottleConfiguration, _assetFileParser.ThrottleObject);
+            var throttleSwitch = GetOrDefault<int>(throttleObject, MetricsConfigurationConstants.ThrottleSwitch, _assetFileParser.ThrottleSwitch);
+            var maxThrottleCredit = GetOrDefault<int>(throttleObject, MetricsConfigurationConstants.MaxThrottleCredit, _assetFileParser.MaxThrottleCredit);
             var defaultThrottleCreditHour = GetOrDefault<int>(
                 throttleObject,
-                "DefaultThrottleCreditHour",
+                MetricsConfigurationConstants.DefaultThrottleCreditHour,
                 _assetFileParser.DefaultThrottleCreditHour);
 
             // Each value is clamped against the current hard limits. For example,
@@ -367,7 +367,7 @@ namespace CyneDex.Configuration
         {
             // The key casing "MetricsBlocklist" differs from the other section names; the file
             // must use exactly this spelling.
-            var blockListJsonArray = GetOrDefault<JArray>(jsonObject, "MetricsBlocklist", new JArray());
+            var blockListJsonArray = GetOrDefault<JArray>(jsonObject, MetricsConfigurationConstants.BlockListConfiguration, new JArray());
 
             // Read all block items from file
             var blockItems = blockListJsonArray
